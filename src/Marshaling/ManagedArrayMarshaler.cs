@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Dorvara.Utilities.Marshaling
+{
+	public class ManagedArrayMarshaler : IDisposable
+	{
+		public readonly UnmanagedArrayWrapper MarshalData;
+		GCHandle handle;
+
+		private ManagedArrayMarshaler() { }
+
+		public static ManagedArrayMarshaler Create<T>(T[] array)
+		{
+			var result = new ManagedArrayMarshaler();
+			// MarshalData is a readonly field, so Wrap runs on the field itself and any state it
+			// sets stays in the instance.
+			result.handle = result.MarshalData.Wrap(array);
+			return result;
+		}
+
+		public void Dispose()
+		{
+			// Disposing twice frees an already freed handle and throws InvalidOperationException.
+			handle.Free();
+		}
+	}
+}
