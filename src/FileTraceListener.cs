@@ -1,198 +1,237 @@
-namespace Dorvara.Utilities {
-	using System;
-	using System.Diagnostics;
-	using System.IO;
-	using System.Text;
-	using System.Threading;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Dorvara.Utilities.Properties;
 
-	using Dorvara.Utilities.Properties;
-
-	/// <summary>A Trace listener that writes to a file, with compacting.</summary>
-	public class FileTraceListener : TextWriterTraceListener {
+namespace Dorvara.Utilities
+{
+	/// <summary>
+	/// Trace listener that directs tracing or debugging output to a file.
+	/// </summary>
+	public class FileTraceListener : TextWriterTraceListener
+	{
 		public const TraceEventType DefaultTraceLevel = TraceEventType.Verbose;
 
 		public static readonly string DefaultLogFileName = "Trace.log";
-
 		/// <summary>
-		/// 1024000 bytes is 1000 KiB. When appending, a file larger than this is truncated instead
-		/// of extended.
+		/// Size in bytes above which an appended log is truncated and started afresh.
 		/// </summary>
 		const int MaximumLogFileSize = 1024000;
-		#region Public Members
-		public int ErrorsCount { get { return this.errorsCount; } set { this.errorsCount = value; } }
-		public TraceEventType MaxTraceLevel { get; set; }
-		#endregion
 
-		bool isOnNewLine = true;
-		readonly Stopwatch stopwatch;
-		readonly bool autoFlush;
-
-		FileStream file;
-		int errorsCount;
-		private FileTraceListener(FileStream file, string name = null, bool autoFlush = true)
-				: base (file, name) {
-			this.TraceOutputOptions = TraceOptions.None; // we'll use our own format that's shorter, yet more informative
-			this.file = file;
-			this.autoFlush = autoFlush;
-			this.stopwatch = Stopwatch.StartNew();
-		}
-
-		public static FileTraceListener Create(string logFileDirectory = null, string logFileName = null, bool? deleteExistingLog = null, bool autoFlush = true, string name = null) {
-			// A null deleteExistingLog is treated as true, so each run starts a fresh log.
-			if (!deleteExistingLog.HasValue)
-				deleteExistingLog = true;
-			FileStream file = PrepareLogFile(logFileDirectory ?? Path.Combine(IO.DorvaraLibraryRootPath, IO.LibraryLogsDirectoryName), logFileName ?? DefaultLogFileName, deleteExistingLog.Value);
-			// Null means none of the ten candidate paths could be opened.
+		public static FileTraceListener Create(string logFileDirectory = null, string logFileName = null, bool deleteExistingLog = true, bool autoFlush = true, string name = null)
+		{
+			var file = PrepareLogFile(logFileDirectory ?? Path.Combine(IO.DorvaraLibraryRootPath, IO.LibraryLogsDirectoryName), logFileName ?? DefaultLogFileName, deleteExistingLog);
+			// Null means none of the ten candidate file names could be opened. No exception
+			// reaches the caller.
 			if (file == null)
 				return null;
-
-			var result = new FileTraceListener(file, name, autoFlush) {
-				MaxTraceLevel = Settings.Default.FileTraceListener_MaxTraceLevel
-			};
-			// When appending, a ruler line separates this session from the previous one.
-			if (!deleteExistingLog.Value) {
-				result.Writer.WriteLine("\n-------------------------------------------------------------------------------");
-				result.Writer.WriteLine("New log begins on " + DateTime.Now);
-			} else
-				result.Writer.WriteLine("Log begins on " + DateTime.Now);
-			return result;
-		}
-
-		private static FileStream PrepareLogFile(string logFileDirectory, string logFileName, bool deleteExistingLog) {
-			if (String.IsNullOrWhiteSpace(logFileName))
-				logFileName = "Trace.log";
-
-			if (!String.IsNullOrWhiteSpace(logFileDirectory))
-				try {
-					Directory.CreateDirectory(logFileDirectory);
-					logFileName = Path.Combine(logFileDirectory, logFileName);
-				} catch {
-					Trace.TraceWarning("Could not use log file directory: " + logFileDirectory);
-					logFileDirectory = String.Empty;
-				}
-			else
-				logFileDirectory = String.Empty;
-
-			FileStream file = null;
-			// The loop tries Trace.log, then Trace.1.log through Trace.9.log, and the first file
-			// that opens wins. FileShare.Read means a second writer fails here and moves on to the
-			// next name.
-			for (int i = 0; i < 10; ++i) {
-				string pathToTry = i == 0 ? logFileName : Path.Combine(logFileDirectory, Path.GetFileNameWithoutExtension(logFileName) + "." + i + Path.GetExtension(logFileName));
-				try {
-					if (!deleteExistingLog) {
-						file = File.Open(pathToTry, FileMode.Append, FileAccess.Write, FileShare.Read);
-						// Reopening with FileMode.Create truncates the oversized file to zero.
-						if (file.Length > MaximumLogFileSize) {
-							file.Dispose();
-							file = File.Open(pathToTry, FileMode.Create, FileAccess.Write, FileShare.Read);
-						}
-					} else
-						file = File.Open(pathToTry, FileMode.Create, FileAccess.Write, FileShare.Read);
-					break;
-				} catch { }
+			var listener = new FileTraceListener(file, name, autoFlush);
+			if (!deleteExistingLog)
+			{
+				// A separator marks where this session starts in an appended log.
+				listener.Writer.WriteLine("\n-------------------------------------------------------------------------------");
+				listener.Writer.WriteLine("New log begins on " + System.DateTime.Now);
 			}
-			return file;
+			else
+			{
+				listener.Writer.WriteLine("Log begins on " + System.DateTime.Now);
+			}
+			listener.MaxTraceLevel = Settings.Default.FileTraceListener_MaxTraceLevel;
+			return listener;
 		}
 
-		#region TraceListener overrides
-		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id) {
-			this.TraceEvent(eventCache, source, eventType, id, String.Empty);
+		readonly Stream file;
+		readonly bool autoFlush;
+		readonly Stopwatch stopwatch;
+		int errorsCount;
+		TraceEventType maxTraceLevel;
+
+		public int ErrorsCount { get { return errorsCount; } set { errorsCount = value; } }
+
+		public TraceEventType MaxTraceLevel { get => maxTraceLevel; set => maxTraceLevel = value; }
+
+		bool isOnNewLine = true;
+
+		FileTraceListener(Stream file, string name = null, bool autoFlush = true)
+			: base(file, name)
+		{
+			// With no options set, AddHeader returns messages unchanged until a caller sets
+			// TraceOutputOptions.
+			TraceOutputOptions = TraceOptions.None;
+			this.file = file;
+			// Only a FileStream supports Flush(true) to disk. The casts in Write and WriteLine
+			// rely on this check.
+			this.autoFlush = autoFlush && file is FileStream;
+			// Header timestamps count milliseconds since this listener was created, not wall-clock
+			// time.
+			stopwatch = Stopwatch.StartNew();
 		}
 
-		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message) {
-			// Critical (1) and Error (2) have the lowest TraceEventType values, so this counts
-			// both. Interlocked keeps the count exact when events arrive on several threads.
-			if (eventType <= TraceEventType.Error)
-				Interlocked.Increment(ref this.errorsCount);
-			WriteLine(message, eventType);
-		}
-
-		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args) {
-			this.TraceEvent(eventCache, source, eventType, id, String.Format(format, args));
-		}
-
-		public override void Write(string message) {
-			Write(message, TraceEventType.Verbose);
-		}
-		public override void WriteLine(string message) {
-			WriteLine(message, TraceEventType.Verbose);
-		}
-
-		protected override void Dispose(bool disposing) {
-			// The listener unregisters itself first so that Trace stops routing messages to a
-			// disposed writer.
+		protected override void Dispose(bool disposing)
+		{
+			// Removing the listener from Trace stops it from writing to a disposed writer.
 			Trace.Listeners.Remove(this);
 			base.Dispose(disposing);
 		}
-		#endregion
-		private void Write(string message, TraceEventType eventType) {
-			// Less severe types have higher values, so anything above MaxTraceLevel is dropped.
-			// The string overloads log as Verbose.
-			if (eventType > MaxTraceLevel)
-				return;
 
-			base.Write(message);
-			// This flag records whether the next WriteLine starts a fresh line and therefore gets
-			// a header.
-			this.isOnNewLine = message.EndsWith("\n", StringComparison.Ordinal);
-
-			if (this.autoFlush)
-				DoFlush();
+		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id)
+		{
+			TraceEvent(eventCache, source, eventType, id, string.Empty);
 		}
-		private void WriteLine(string message, TraceEventType eventType) {
-			if (eventType > MaxTraceLevel)
+
+		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
+		{
+			// Count errors
+			if (eventType <= TraceEventType.Error)
+				Interlocked.Increment(ref errorsCount);
+			WriteLine(message, eventType);
+		}
+
+		public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
+		{
+			TraceEvent(eventCache, source, eventType, id, string.Format(format, args));
+		}
+
+		public override void Write(string message)
+		{
+			Write(message, TraceEventType.Verbose);
+		}
+
+		void Write(string message, TraceEventType eventType)
+		{
+            // Lower TraceEventType values are more severe. Events more verbose than MaxTraceLevel
+            // are dropped, and plain Write and WriteLine count as Verbose.
+            if (eventType > MaxTraceLevel)
 				return;
 
-			if (String.IsNullOrEmpty(message))
-				base.WriteLine(String.Empty);
-			else {
-				var newLineAtEnd = message.EndsWith("\n", StringComparison.Ordinal);
-				// Only one trailing "\n" is removed, because base.WriteLine adds its own.
-				if (newLineAtEnd)
+            base.Write(message);
+			// This records whether the next WriteLine starts a fresh line, since only a fresh line
+			// gets a header.
+			isOnNewLine = message.EndsWith("\n", StringComparison.Ordinal);
+			if (autoFlush)
+				((FileStream)file).Flush(true);
+		}
+
+		public override void WriteLine(string message)
+		{
+			WriteLine(message, TraceEventType.Verbose);
+		}
+
+		void WriteLine(string message, TraceEventType eventType)
+		{
+            if (eventType > MaxTraceLevel)
+				return;
+
+            if (string.IsNullOrEmpty(message))
+			{
+				base.WriteLine(string.Empty);
+			}
+			else
+			{
+				// One trailing "\n" is removed because base.WriteLine adds its own newline. A
+				// message ending in "\n" is written without a header.
+				bool hasNewLine = message.EndsWith("\n", StringComparison.Ordinal);
+				if (hasNewLine)
 					message = message.Substring(0, message.Length - 1);
-				if (this.isOnNewLine)
+				// A WriteLine that finishes an earlier partial Write continues that line with no
+				// header.
+				if (isOnNewLine && !hasNewLine)
 					base.WriteLine(AddHeader(message, eventType));
 				else
 					base.WriteLine(message);
 			}
-			this.isOnNewLine = true;
-
-			if (this.autoFlush)
-				DoFlush();
+			isOnNewLine = true;
+			if (autoFlush)
+				((FileStream)file).Flush(true);
 		}
-		string AddHeader(string message, TraceEventType eventType) {
-			// While TraceOutputOptions stays None, as the constructor sets it, no header is added.
+
+		string AddHeader(string message, TraceEventType eventType)
+		{
 			if (TraceOutputOptions == TraceOptions.None)
 				return message;
-
-			var header = new StringBuilder(message.Length + 100);
-			header.Append('[');
-			// The header holds the first letter of the event type, such as "W" for Warning. With
-			// both options set, it looks like "[W     42 002A ] text".
-			header.Append(eventType.ToString().ToUpper()[0]);
-			if (TraceOutputOptions.HasFlag(TraceOptions.Timestamp)) {
-				header.Append(' ');
-				// The elapsed milliseconds are right-aligned in six characters, so 42 becomes "
-				// 42".
-				header.Append(string.Format("{0,6}", this.stopwatch.ElapsedMilliseconds));
+			StringBuilder result = new StringBuilder(message.Length + 100);
+			result.Append('[');
+			// Use the first letter of the event type. For example, a Warning at 1234 ms on thread
+			// 10 gives "[W   1234 000A ]".
+			result.Append(eventType.ToString().ToUpper()[0]);
+			if (TraceOutputOptions.HasFlag(TraceOptions.Timestamp))
+			{
+				result.Append(' ');
+				result.Append(string.Format("{0,6}", stopwatch.ElapsedMilliseconds));
 			}
-			if (TraceOutputOptions.HasFlag(TraceOptions.ThreadId)) {
-				header.Append(' ');
-				// The managed thread id is shown as four hex digits, so 42 becomes "002A".
-				header.Append(string.Format("{0:X4}", Thread.CurrentThread.ManagedThreadId));
+			if (TraceOutputOptions.HasFlag(TraceOptions.ThreadId))
+			{
+				result.Append(' ');
+				result.Append(string.Format("{0:X4}", Thread.CurrentThread.ManagedThreadId));
 			}
-
-			header.Append(" ] ");
-			header.Append(message);
-			return header.ToString();
+			result.Append(" ]");
+			// A multi-line message starts on the line after its header.
+			result.Append(message.IndexOf("\n", StringComparison.Ordinal) >= 0 ? Environment.NewLine : " ");
+			result.Append(message);
+			return result.ToString();
 		}
 
-		private void DoFlush() {
-			this.Writer.Flush();
-			// Flush(true) also flushes the operating system buffers, so lines written before a
-			// crash are on disk.
-			this.file.Flush(true);
+		public static FileStream PrepareLogFile(string logFileDirectory, string logFileName, bool deleteExistingLog)
+		{
+			// Make sure file name is not empty
+			if (string.IsNullOrWhiteSpace(logFileName))
+				logFileName = "Trace.log";
+			// Make sure directory name is valid
+			if (string.IsNullOrWhiteSpace(logFileDirectory))
+			{
+				// An empty directory leaves the file name relative to the current directory.
+				logFileDirectory = string.Empty;
+			}
+			else
+			{
+				try
+				{
+					Directory.CreateDirectory(logFileDirectory);
+					logFileName = Path.Combine(logFileDirectory, logFileName);
+				}
+				catch
+				{
+					Trace.TraceWarning("Could not use log file directory: " + logFileDirectory);
+					// Control never reaches the Combine above, so the bare file name is used in
+					// the current directory.
+					logFileDirectory = string.Empty;
+				}
+			}
+			FileStream file = null;
+			// Try up to ten names: Trace.log, then Trace.1.log through Trace.9.log. A name that
+			// cannot be opened, for example because another writer holds it, is skipped.
+			for (int i = 0; i < 10; i++)
+			{
+				// For example, at i = 2, "Logs\Trace.log" becomes "Logs\Trace.2.log".
+				string fileName = i == 0 ? logFileName : Path.Combine(logFileDirectory, Path.GetFileNameWithoutExtension(logFileName) + '.' + i + Path.GetExtension(logFileName));
+				try
+				{
+					if (!deleteExistingLog)
+					{
+						// FileShare.Read lets others read the log while it is written, but a
+						// second writer fails here and moves on to the next name.
+						file = File.Open(fileName, FileMode.Append, FileAccess.Write, FileShare.Read);
+						if (file.Length > MaximumLogFileSize)
+						{
+							file.Dispose();
+							// Reopening with FileMode.Create truncates the oversized log to empty.
+							file = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+						}
+					}
+					else
+					{
+						file = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+					}
+				}
+				catch
+				{
+					continue;
+				}
+				break;
+			}
+			return file;
 		}
 	}
 }

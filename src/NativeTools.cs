@@ -117,7 +117,7 @@ namespace Dorvara.Utilities {
 				return false;
 			}
 			try {
-				Trace.WriteLine(String.Format("Trying to load native library \"{0}\"...", filePath));
+				Trace.WriteLine(string.Format("Trying to load native library \"{0}\"...", filePath));
 				// LoadLibrary runs inside the TemporaryAddToPathList scope for the library's own
 				// directory. That scope is disposed whether the load returns or throws.
 				using (new TemporaryAddToPathList(Path.GetDirectoryName(filePath)))
@@ -125,7 +125,7 @@ namespace Dorvara.Utilities {
 			} catch (Exception e) {
 				try {
 					int errno = Marshal.GetLastWin32Error();
-					Trace.WriteLine(String.Format("Failed to load native library \"{0}\" (getLastError = {1}): {2}", filePath, errno, e));
+					Trace.WriteLine(string.Format("Failed to load native library \"{0}\" (getLastError = {1}): {2}", filePath, errno, e));
 				} catch { }
 				handle = IntPtr.Zero;
 				return false;

@@ -1,71 +1,203 @@
-namespace Dorvara.Utilities {
-	using System;
-	using System.Collections.Concurrent;
-	using System.Diagnostics;
-	using System.Linq.Expressions;
-	using System.Reflection;
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Linq.Expressions;
+using Dorvara.Utilities.Collections;
+using Dorvara.Utilities.Linq;
 
-	using Dorvara.Utilities.Linq;
+namespace Dorvara.Utilities
+{
+	/// <summary>
+	/// Helper class for Operator generic class.
+	/// </summary>
+	public static class Operator
+	{
+		/// <summary>
+		/// Cache of delegates that convert item of one type to item of another.
+		/// </summary>
+		static ConcurrentDictionary<ulong, Delegate> convertOperatorsCache = new ConcurrentDictionary<ulong, Delegate>();
 
-	public static class Operator {
-		public static Delegate GetConvertOperator(Type from, Type to) {
-			// The source type's hash fills the low 32 bits and the target type's hash the high 32.
-			// For hashes 0x11 and 0x22, the key is 0x0000002200000011.
-			var key = ((ulong) (uint) from.GetHashCode()) | (((ulong) (uint) to.GetHashCode()) << 32);
-			Delegate result;
-			// TryGetValue is the lock-free fast path. If two threads race, GetOrAdd keeps the
-			// first stored delegate, so every caller gets the same instance.
-			if (!convertOperatorsCache.TryGetValue(key, out result)) {
-				var closedType = typeof (Operator<,>).MakeGenericType(from, to);
-				// Reading the static Convert property runs the static constructor of
-				// Operator<from, to>, which builds all seven operators at once.
-				var convertProperty = closedType.GetProperty("Convert");
-				result = convertOperatorsCache.GetOrAdd(key, (Delegate) convertProperty.GetValue(null, null));
+		/// <summary>
+		/// Returns compiled delegate for conversion of TValue objects to TResult objects.
+		/// </summary>
+		public static Delegate GetConvertOperator(Type from, Type to)
+		{
+			// From's hash goes in the low 32 bits and to's hash in the high 32 bits. For example,
+			// hashes 0x10 and 0x20 give 0x0000002000000010.
+			ulong key = ((uint)from.GetHashCode() | ((ulong)(uint)to.GetHashCode() << 32));
+			Delegate d;
+			// Only a cache miss pays for the reflection below.
+			if (!convertOperatorsCache.TryGetValue(key, out d))
+			{
+				// The types are known only at run time, so the closed Operator type is built by
+				// reflection. Reading Convert runs its static initializer, which compiles the
+				// delegate.
+				Type t = typeof(Operator<,>).MakeGenericType(new Type[] { from, to });
+				System.Reflection.PropertyInfo p = t.GetProperty("Convert");
+				// GetOrAdd makes concurrent callers end up with the same cached delegate. A
+				// delegate built by a thread that loses the race is discarded.
+				d = convertOperatorsCache.GetOrAdd(key, (Delegate)p.GetValue(null, null));
 			}
-			return result;
+			// The result is a Func of from and to, typed only as Delegate. Callers cast it or call
+			// DynamicInvoke.
+			return d;
 		}
 
-		public static bool HasValue<T>(T value) {
+		/// <summary>
+		/// Returns true if value is not null.
+		/// </summary>
+		public static bool HasValue<T>(T value)
+		{
 			return Operator<T>.NullOp.HasValue(value);
 		}
-		public static bool AddIfNotNull<T>(ref T accumulator, T value) {
+
+		/// <summary>
+		/// Adds value to accumulator if value is not null.
+		/// </summary>
+		/// <returns>Returns true if value is not null, false otherwise.</returns>
+		public static bool AddIfNotNull<T>(ref T accumulator, T value)
+		{
 			return Operator<T>.NullOp.AddIfNotNull(ref accumulator, value);
 		}
-
-		static ConcurrentDictionary<ulong, Delegate> convertOperatorsCache = new ConcurrentDictionary<ulong, Delegate>();
 	}
-	/// <summary>
-	/// In every operator except Multiply2, TResult is the left operand and accumulator and TValue
-	/// the right operand. Multiply2 swaps the operand order.
-	/// </summary>
-	public static class Operator<TValue, TResult> {
-		public static Func<TValue, TResult> Convert { get { return convert; } }
-		public static Func<TResult, TValue, TResult> Add { get { return add; } }
-		public static Func<TResult, TValue, TResult> Subtract { get { return subtract; } }
-		public static Func<TResult, TValue, TResult> Multiply { get { return multiply; } }
-		public static Func<TValue, TResult, TResult> Multiply2 { get { return multiply2; } }
-		public static Func<TResult, TValue, TResult> Divide { get { return divide; } }
-		public static Func<TResult, TValue, TResult> Modulo { get { return modulo; } }
 
-		[DebuggerHidden]
-		static Operator() {
-			// The static constructor builds each delegate once per closed type pair, and all later
-			// calls reuse it.
-			convert = ExpressionUtil.CreateExpression<TValue, TResult>(body => Expression.Convert(body, typeof (TResult)));
-			add = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Add, true);
-			subtract = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Subtract, true);
-			multiply = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Multiply, true);
-			multiply2 = ExpressionUtil.CreateExpression<TValue, TResult, TResult>(Expression.Multiply, true);
-			divide = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Divide, true);
-			modulo = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Modulo, true);
+	/// <summary>
+	/// Class that provides generic access to basic mathematical operators.
+	/// </summary>
+	/// <typeparam name="TValue">The type of values that are supported by generic operators. Normally this type should implement basic mathematical operators.</typeparam>
+	/// <typeparam name="TResult">The type of results of generic operators.</typeparam>
+	public static class Operator<TValue, TResult>
+	{
+		/// <summary>
+		/// The default converter delegate.
+		/// </summary>
+		static readonly Func<TValue, TResult> convert = ExpressionUtil.CreateExpression<TValue, TResult>(body => Expression.Convert(body, typeof(TResult)));
+
+		/// <summary>
+		/// Generic "+" operator.
+		/// </summary>
+		static readonly Func<TResult, TValue, TResult> add = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Add, true);
+
+		/// <summary>
+		/// Generic "-" operator.
+		/// </summary>
+		static readonly Func<TResult, TValue, TResult> subtract = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Subtract, true);
+
+		/// <summary>
+		/// Generic "*" operator.
+		/// </summary>
+		static readonly Func<TResult, TValue, TResult> multiply = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Multiply, true);
+
+        /// <summary>
+        /// Generic "*" operator.
+        /// </summary>
+        static readonly Func<TValue, TResult, TResult> multiply2 = ExpressionUtil.CreateExpression<TValue, TResult, TResult>(Expression.Multiply, true);
+
+        /// <summary>
+		/// Generic "/" operator.
+		/// </summary>
+		static readonly Func<TResult, TValue, TResult> divide = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Divide, true);
+
+		/// <summary>
+		/// Generic "%" operator.
+		/// </summary>
+		static readonly Func<TResult, TValue, TResult> modulo = ExpressionUtil.CreateExpression<TResult, TValue, TResult>(Expression.Modulo, true);
+
+		/// <summary>
+		/// Returns delegate that converts values of the TValue type to the TResult type.
+		/// </summary>
+		public static Func<TValue, TResult> Convert
+		{
+			// Each operator field is static readonly. It is built once per TValue/TResult pair,
+			// when the type is first touched, and is shared after that.
+			get { return convert; }
 		}
 
-		static readonly Func<TValue, TResult> convert;
-		static readonly Func<TResult, TValue, TResult> add;
-		static readonly Func<TResult, TValue, TResult> subtract;
-		static readonly Func<TResult, TValue, TResult> multiply;
-		static readonly Func<TResult, TValue, TResult> divide;
-		static readonly Func<TResult, TValue, TResult> modulo;
-		static readonly Func<TValue, TResult, TResult> multiply2;
+		/// <summary>
+		/// Returns delegate that adds values of the TValue type to values of the TResult type.
+		/// </summary>
+		public static Func<TResult, TValue, TResult> Add
+		{
+			// The TResult accumulator comes first, so Add(sum, item) gives sum + item.
+			get { return add; }
+		}
+
+		/// <summary>
+		/// Returns delegate that subtracts values of the TValue type from values of the TResult type.
+		/// </summary>
+		public static Func<TResult, TValue, TResult> Subtract
+		{
+			get { return subtract; }
+		}
+
+		/// <summary>
+		/// Returns delegate that multiplies values of the TValue type by values of the TResult type.
+		/// </summary>
+		public static Func<TResult, TValue, TResult> Multiply
+		{
+			get { return multiply; }
+		}
+
+        /// <summary>
+        /// Returns delegate that multiplies values of the TValue type by values of the TResult type.
+        /// </summary>
+        public static Func<TValue, TResult, TResult> Multiply2
+        {
+            // This is the same product as Multiply with the operands swapped: TValue on the left
+            // and TResult on the right.
+            get { return multiply2; }
+        }
+
+        /// <summary>
+        /// Returns delegate that divides values of the TValue type by values of the TResult type.
+        /// </summary>
+        public static Func<TResult, TValue, TResult> Divide
+		{
+			// The TResult dividend comes first and the TValue divisor second.
+			get { return divide; }
+		}
+
+		/// <summary>
+		/// Returns delegate that performs modulo division of values of the TValue type by values of the TResult type.
+		/// </summary>
+		public static Func<TResult, TValue, TResult> Modulo
+		{
+			get { return modulo; }
+		}
+	}
+	/// <summary>
+	/// Generic "+" of two values of one type, and the meaning of null for that type.
+	/// </summary>
+	public static class Operator<T>
+	{
+		static readonly Func<T, T, T> add = ExpressionUtil.CreateExpression<T, T, T>(Expression.Add, true);
+
+		/// <summary>
+		/// Chosen from T as INullOp defines null: structs and nullable structs, long at MaxValue,
+		/// double at NaN, empty strings and collections, and null references.
+		/// </summary>
+		internal static readonly INullOp<T> NullOp = CreateNullOp();
+
+		public static Func<T, T, T> Add
+		{
+			get { return add; }
+		}
+
+		static INullOp<T> CreateNullOp()
+		{
+			Type type = typeof(T);
+			if (type == typeof(long))
+				return (INullOp<T>)(object)new PredicateNullOp<long>(value => value != long.MaxValue);
+			if (type == typeof(double))
+				return (INullOp<T>)(object)new PredicateNullOp<double>(value => !double.IsNaN(value));
+			Type structType = Nullable.GetUnderlyingType(type) ?? type;
+			if (structType.IsValueType)
+				return (INullOp<T>)Activator.CreateInstance(typeof(StructNullOp<>).MakeGenericType(structType));
+			if (type == typeof(string))
+				return (INullOp<T>)(object)new PredicateNullOp<string>(value => !string.IsNullOrEmpty(value));
+			if (typeof(IEnumerable).IsAssignableFrom(type))
+				return new PredicateNullOp<T>(value => value != null && ((IEnumerable)value).GetEnumerator().MoveNext());
+			return new PredicateNullOp<T>(value => value != null);
+		}
 	}
 }

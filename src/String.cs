@@ -68,7 +68,7 @@ namespace Dorvara.Utilities
             return str.Replace("\n", "<br/>");
         }
 
-        public static string LiteralDateDifference(DateTime date1, DateTime date2)
+        public static string LiteralDateDifference(System.DateTime date1, System.DateTime date2)
         {
             TimeSpan diff = date2 - date1;
 

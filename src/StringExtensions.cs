@@ -147,7 +147,7 @@ namespace Dorvara.Utilities {
 			int width = 0; // The line width in characters
 			foreach (var entry in buffer) {
 				int padding = (spaceBetweenBytes && width > 0) ? 1 : 0;
-				var valueString = String.Format("{0,2:X2}", entry);
+				var valueString = string.Format("{0,2:X2}", entry);
 				if (maxColumns > 0 && width + padding + valueString.Length > maxColumns) {
 					sb.AppendLine();
 					width = 0;

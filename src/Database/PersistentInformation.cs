@@ -25,7 +25,7 @@ namespace Dorvara.Utilities.Database
     [CLSCompliant( false )]
     public abstract class PersistentInformation
     {
-        public readonly static SearchContext searchAll = new SearchContext( "*", null, 1, Int32.MaxValue, 1, null, null );
+        public readonly static SearchContext searchAll = new SearchContext( "*", null, 1, Int32.MaxValue, 1, null, (CultureInfo)null );
 
         /// <summary>
         /// Holds one culture of one multilingual or custom XML value to read or write. Exactly one

@@ -142,7 +142,7 @@ namespace Dorvara.Utilities.Marshaling
 
 	public class NativeWrapper<T> : NativeWrapperBase
 	{
-		private readonly Dictionary<String, NativePropertyBase> nativeProperties = new Dictionary<string, NativePropertyBase>();
+		private readonly Dictionary<string, NativePropertyBase> nativeProperties = new Dictionary<string, NativePropertyBase>();
 
 		public NativeWrapper() : base(Marshal.SizeOf(typeof(T)))
 		{

@@ -2,6 +2,7 @@ namespace Dorvara.Utilities.Marshaling {
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;
+	using System.Linq;
 	using System.Runtime.InteropServices;
 
 	using Dorvara.Utilities.Collections;
@@ -94,5 +95,71 @@ namespace Dorvara.Utilities.Marshaling {
 
 		readonly IntPtr address;
 		int length;
+	}
+
+	/// <summary>
+	/// Packs a managed array into an unmanaged representation for passing to a native DLL that takes an array param.
+	/// </summary>
+	public struct UnmanagedArrayWrapper
+	{
+		/// <summary>
+		/// Marshal lays the fields out in declared order, address then length, and native code
+		/// reads them in that order.
+		/// </summary>
+		private IntPtr address;
+		private int length;
+
+		public UnmanagedArrayWrapper(IntPtr address, int length)
+		{
+			this.address = address;
+			this.length = length;
+		}
+
+		/// <summary>
+		/// The unmanaged address of the data pinned for this array.
+		/// </summary>
+		public IntPtr Address
+		{
+			get { return address; }
+		}
+
+		/// <summary>
+		/// The length of the array.
+		/// </summary>
+		public int Length
+		{
+			get { return length; }
+		}
+
+		/// <summary>
+		/// Primitive <see cref="GCHandle"/> for providing the object to pass to <see cref="Marshal"/>.
+		/// </summary>
+		public GCHandle Wrap<T>(T[] array)
+		{
+			// Only arrays of blittable elements can be pinned. The caller owns the returned
+			// handle, and Address is valid only until that handle is freed.
+			var gcHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
+
+			// This mutates the struct itself, so call it on a variable and not on a temporary
+			// copy.
+			address = gcHandle.AddrOfPinnedObject();
+			length = array.Length;
+
+			return gcHandle;
+		}
+
+		public GCHandle Wrap<T>(IEnumerable<T> collection)
+		{
+			// The copy made by ToArray is what gets pinned, so native writes never reach the
+			// source collection.
+			return Wrap(collection.ToArray());
+		}
+
+		public IList<T> Cast<T>() where T : struct
+		{
+			// This reinterprets the same memory as elements of T with the same length. The view
+			// does not own the memory and never frees it.
+			return new UnmanagedArrayWrapper<T>(address, length);
+		}
 	}
 }

@@ -1,98 +1,127 @@
-namespace Dorvara.Utilities.Marshaling {
-	using System;
-	using System.Collections;
-	using System.Collections.Generic;
-	using System.Linq;
-	using System.Runtime.InteropServices;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Dorvara.Utilities.Collections;
 
-	using Dorvara.Utilities.Collections;
+namespace Dorvara.Utilities.Marshaling
+{
+    /// <summary>
+    /// Exposes a collection of unmanaged strings using the <see cref="IList{T}"/> interface.
+    /// </summary>
+    public struct UnmanagedStringArray : IList<string>, IDisposable
+    {
+        /// <summary>
+        /// Each slot holds a pointer to a separately allocated UTF-16 string that this array owns.
+        /// </summary>
+        private UnmanagedArray<IntPtr> array;
 
-	/// <summary>
-	/// Each slot holds a pointer to a UTF-16 copy allocated with StringToHGlobalUni. Dispose frees
-	/// them through Clear.
-	/// </summary>
-	public struct UnmanagedStringArray : IList<string>, IDisposable {
-		public UnmanagedStringArray(int length) {
-			this.array = new UnmanagedArray<IntPtr>(length);
-		}
+        public UnmanagedStringArray(int length)
+        {
+            // Every slot starts as IntPtr.Zero, which FreeHGlobal accepts without doing anything.
+            array = new UnmanagedArray<IntPtr>(length);
+        }
 
-		/// <summary>
-		/// The collection is enumerated twice, once to count and once to copy. It must yield the
-		/// same items both times, or the loop writes past the allocated slots.
-		/// </summary>
-		public UnmanagedStringArray(IEnumerable<string> collection) {
-			var count = collection.Count();
-			array = new UnmanagedArray<IntPtr>(count);
-			var index=0;
-			foreach (var value in collection)
-				this[index++] = value;
-		}
-		
-		public void Dispose() {
-			Clear();
-		}
+        public UnmanagedStringArray(IEnumerable<string> collection)
+        {
+            // The collection is enumerated twice, once to count and once to copy, so it must yield
+            // the same items both times.
+            int count = collection.Count();
+            array = new UnmanagedArray<IntPtr>(count);
+            var i = 0;
+            foreach (var value in collection)
+                this[i++] = value;
+        }
 
-		#region IEnumerable<T>
-		public IEnumerator<string> GetEnumerator() {
-			return new ListEnumerator<string>(this);
-		}
-		IEnumerator IEnumerable.GetEnumerator() {
-			return new ListEnumerator<string>(this);
-		}
-		#endregion
-		#region ICollection<T>
-		public int Count {
-			get { return array.Count; }
-		}
-		#endregion
-		#region IList<T>
-		public string this[int index] {
-			get { return Marshal.PtrToStringUni(array[index]); }
-			set {
-				// Every assignment allocates a new HGlobal block. Only Clear releases these
-				// blocks.
-				array[index] = Marshal.StringToHGlobalUni(value);
-			}
-		}
-		public bool IsReadOnly { get { return false; } }
+        #region Implementation of IEnumerable
 
-		/// <summary>
-		/// Insert always throws NotSupportedException, so Add never grows the array.
-		/// </summary>
-		public void Add(string item) {
-			Insert(Count, item);
-		}
-		public void Clear() {
-			// Every string block is freed before the pointer array is cleared. After that, the
-			// pointers are no longer reachable.
-			for (int i = 0; i < array.Count; ++i)
-				Marshal.FreeHGlobal(array[i]);
-			array.Clear();
-		}
-		public bool Contains(string item) {
-			return IndexOf(item) >= 0;
-		}
-		public void CopyTo(string[] array, int arrayIndex) {
-			for (int i = 0; i < this.array.Count; ++i)
-				array[arrayIndex + i] = this[i];
-		}
-		public bool Remove(string item) {
-			throw new NotSupportedException();
-		}
-		public int IndexOf(string item) {
-			for (int i = 0; i < array.Count; ++i)
-				if (this[i].Equals(item))
-					return i;
-			return -1;
-		}
-		public void Insert(int index, string item) {
-			throw new NotSupportedException();
-		}
-		public void RemoveAt(int index) {
-			throw new NotSupportedException();
-		}
-		#endregion
+        public void Dispose()
+        {
+            Clear();
+        }
 
-		UnmanagedArray<IntPtr> array;
-	}
+        public IEnumerator<string> GetEnumerator()
+        {
+            return new ListEnumerator<string>(this);
+        }
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return new ListEnumerator<string>(this);
+        }
+        #endregion
+
+        #region Implementation of ICollection<T>
+
+        public int Count
+        {
+            get { return array.Count; }
+        }
+
+        public string this[int index]
+        {
+            // A zero pointer reads back as null.
+            get { return Marshal.PtrToStringUni(array[index]); }
+            // StringToHGlobalUni stores a null string as IntPtr.Zero.
+            set { array[index] = Marshal.StringToHGlobalUni(value); }
+        }
+
+        public bool IsReadOnly
+        {
+            get { return false; }
+        }
+
+        public void Add(string item)
+        {
+            Insert(Count, item);
+        }
+
+        public void Clear()
+        {
+            // Each string must be freed before the pointer block that holds its address.
+            for (var i = 0; i < array.Count; i++)
+                Marshal.FreeHGlobal(array[i]);
+            array.Clear();
+        }
+
+        public bool Contains(string item)
+        {
+            return IndexOf(item) >= 0;
+        }
+
+        public void CopyTo(string[] array, int arrayIndex)
+        {
+            for (var i = 0; i < this.array.Count; i++)
+                array[arrayIndex + i] = this[i];
+        }
+
+        public bool Remove(string item)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+
+        #region Implementation of IList<T>
+
+        public int IndexOf(string item)
+        {
+            for (var i = 0; i < array.Count; i++)
+            {
+                if (this[i].Equals(item))
+                    return i;
+            }
+            return -1;
+        }
+
+        public void Insert(int index, string item)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RemoveAt(int index)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+    }
 }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 
 using Dorvara.Annotations;
-using Dorvara.Utilities.IO;
+using static Dorvara.Utilities.IO;
 namespace Dorvara.Utilities.Runtime
 {
 	public static class Compiler
