@@ -198,7 +198,7 @@ namespace Dorvara.Utilities.Database
             Parameter param;
             foreach (PersistentInformationDescriptor desc in descriptors)
             {
-                param = desc.AllParameters[ps.FieldName];
+                desc.AllParameters.TryGetValue(ps.FieldName, out param);
                 if (param != null)
                 {
                     return param;

@@ -1256,7 +1256,7 @@ namespace Dorvara.Utilities.Database
         {
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                Field fld = GetTypeDescriptor( typeCur ).Fields[paramName];
+                GetTypeDescriptor( typeCur ).Fields.TryGetValue( paramName, out Field fld );
                 if ( fld != null )
                 {
                     if ( !fld.FieldInfo.FieldType.IsSubclassOf( typeof( PersistentInformation ) ) )
@@ -1448,7 +1448,7 @@ namespace Dorvara.Utilities.Database
 
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                Parameter par = GetTypeDescriptor( typeCur ).AllParameters[param.FieldName];
+                GetTypeDescriptor( typeCur ).AllParameters.TryGetValue( param.FieldName, out Parameter par );
 
                 if ( par == null )
                 {
@@ -1502,7 +1502,7 @@ namespace Dorvara.Utilities.Database
         {
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                MethodInfo stateArrayInfo = GetTypeDescriptor( typeCur ).StateArrays[name];
+                GetTypeDescriptor( typeCur ).StateArrays.TryGetValue( name, out MethodInfo stateArrayInfo );
 
                 if ( stateArrayInfo == null )
                 {
@@ -1790,7 +1790,7 @@ namespace Dorvara.Utilities.Database
         {
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                PropertyInfo changeTracker = GetTypeDescriptor( typeCur ).ChangeTrackers[ps.FieldName];
+                GetTypeDescriptor( typeCur ).ChangeTrackers.TryGetValue( ps.FieldName, out PropertyInfo changeTracker );
 
                 if ( changeTracker == null )
                 {
@@ -1816,7 +1816,7 @@ namespace Dorvara.Utilities.Database
 
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                Field fldLastUpdate = GetTypeDescriptor( typeCur ).Fields["dateLastUpdate"];
+                GetTypeDescriptor( typeCur ).Fields.TryGetValue( "dateLastUpdate", out Field fldLastUpdate );
 
                 if ( fldLastUpdate == null )
                 {
@@ -1859,7 +1859,7 @@ namespace Dorvara.Utilities.Database
         {
             foreach ( Type typeCur in GetTypeHierarchyList() )
             {
-                Field fldLastUpdate = GetTypeDescriptor( typeCur ).Fields["dateLastUpdate"];
+                GetTypeDescriptor( typeCur ).Fields.TryGetValue( "dateLastUpdate", out Field fldLastUpdate );
 
                 if ( fldLastUpdate == null )
                 {
