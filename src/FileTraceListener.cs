@@ -64,6 +64,8 @@ namespace Dorvara.Utilities
 			// Only a FileStream supports Flush(true) to disk. The casts in Write and WriteLine
 			// rely on this check.
 			this.autoFlush = autoFlush && file is FileStream;
+			// The writer buffers text, so it must pass each write on to the file before Flush(true).
+			((StreamWriter)Writer).AutoFlush = this.autoFlush;
 			// Header timestamps count milliseconds since this listener was created, not wall-clock
 			// time.
 			stopwatch = Stopwatch.StartNew();
