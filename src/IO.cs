@@ -121,7 +121,7 @@ namespace Dorvara.Utilities {
 		}
 
 		public static string AppendExtension( string filePath, string extension ) {
-			return filePath.EndsWith(AssemblyFileExtension, StringComparison.OrdinalIgnoreCase) ? filePath : (filePath + AssemblyFileExtension);
+			return filePath.EndsWith(extension, StringComparison.OrdinalIgnoreCase) ? filePath : (filePath + extension);
 		}
 
 		public static bool FilesAreEqual( FileInfo first, FileInfo second, long bytesToCompare = -1 ) {

@@ -170,7 +170,8 @@ namespace Dorvara.Utilities
 	/// </summary>
 	public static class Operator<T>
 	{
-		static readonly Func<T, T, T> add = ExpressionUtil.CreateExpression<T, T, T>(Expression.Add, true);
+		// String has no + operator of its own (C# compiles it to Concat), so strings are concatenated.
+		static readonly Func<T, T, T> add = typeof(T) == typeof(string) ? (Func<T, T, T>)(object)(Func<string, string, string>)string.Concat : ExpressionUtil.CreateExpression<T, T, T>(Expression.Add, true);
 
 		/// <summary>
 		/// Chosen from T as INullOp defines null: structs and nullable structs, long at MaxValue,
