@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Dorvara.Utilities.Tests {
