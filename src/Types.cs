@@ -473,7 +473,7 @@ namespace Dorvara.Utilities
 			{
 				string[] genericArguments;
 
-				genericArguments = m.Groups[2].Value.Split(',');
+				genericArguments = m.Groups[4].Value.Trim('[', ']').Split(',');
 
 				return genericArguments;
 			}
@@ -787,10 +787,10 @@ namespace Dorvara.Utilities
             type = Type.GetType(typeName);
             if (type == null)
             {
-                // An undecorated generic name is resolved by finding its definition and each
+                // A decorated generic name, as A<B>, is resolved by finding its definition and each
                 // argument recursively, then closing the definition; this result is returned
                 // without being cached.
-                string[] genericArguments = GetUndecoratedGenericArguments(typeName);
+                string[] genericArguments = GetDecoratedGenericArguments(typeName);
                 if (genericArguments != null)
                 {
                     typeName = GetUndecoratedGenericTypeName(typeName);

@@ -5,7 +5,7 @@ namespace Dorvara.Utilities.Marshaling
 {
 	public class ManagedArrayMarshaler : IDisposable
 	{
-		public readonly UnmanagedArrayWrapper MarshalData;
+		public UnmanagedArrayWrapper MarshalData;
 		GCHandle handle;
 
 		private ManagedArrayMarshaler() { }
@@ -13,8 +13,7 @@ namespace Dorvara.Utilities.Marshaling
 		public static ManagedArrayMarshaler Create<T>(T[] array)
 		{
 			var result = new ManagedArrayMarshaler();
-			// MarshalData is a readonly field, so Wrap runs on the field itself and any state it
-			// sets stays in the instance.
+			// MarshalData is not readonly, so Wrap runs on the field itself and not on a copy.
 			result.handle = result.MarshalData.Wrap(array);
 			return result;
 		}
