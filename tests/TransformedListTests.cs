@@ -19,8 +19,7 @@ namespace Dorvara.Utilities.Tests {
 			Assert.Equal(2, calls); // uncached: every read transforms again
 			Assert.Throws<NotSupportedException>(() => list[0] = "y");
 
-			// The cache has no public switch; its private setter turns it on.
-			typeof(TransformedList<string>).GetProperty("UsesCache").SetValue(list, true);
+			list.UsesCache = true;
 			calls = 0;
 			Assert.Equal("x:3", list[2]);
 			Assert.Equal("x:3", list[2]);
@@ -38,7 +37,8 @@ namespace Dorvara.Utilities.Tests {
 				IsArrayParameter = new[] { true, false },
 				Transformation = (self, p) => (int)p[0] * (int)p[1] + 1,
 				Count = 37,
-				SingleThreaded = true
+				SingleThreaded = true,
+				UsesCache = true
 			};
 			var single = new int[39];
 			list.CopyTo(single, 2);

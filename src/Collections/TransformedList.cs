@@ -44,7 +44,7 @@ namespace Dorvara.Utilities.Collections
 
 		public bool UsesCache {
 			get { return usesCache; }
-			private set { usesCache = value; }
+			set { usesCache = value; }
 		}
 		#endregion
 
@@ -85,7 +85,7 @@ namespace Dorvara.Utilities.Collections
 
 				if (cache != null) {
 					var localCacheValue = cache[index];
-					return localCacheValue == null ? (cache[index] = Evaluate(index)) : localCacheValue;
+					return EqualityComparer<T>.Default.Equals(localCacheValue, default(T)) ? (cache[index] = Evaluate(index)) : localCacheValue;
 				}
 				return Evaluate(index);
 			}
