@@ -1562,7 +1562,7 @@ namespace Dorvara.Utilities.Database
             {
                 commandText.Remove( commandText.Length - 2, 2 );
 
-                commandText.Append( " WHERE " ).Append( PrimaryIdSpecifiers( descriptor, dbCommand ) );
+                commandText.Append( " WHERE " ).Append( PrimaryIdSpecifiers( descriptor, dbCommand ) ).Append( "; " );
             }
 
             foreach ( ParameterInstance prm in custParams )
@@ -1852,7 +1852,7 @@ namespace Dorvara.Utilities.Database
 
         /// <summary>
         /// Stamps UtcNow into the first table that has dateLastUpdate and writes only that column.
-        /// The level is raised to System so the field's WriteAccessLevel cannot block the write.
+        /// The level is raised to System for this write only, so the field's WriteAccessLevel cannot block it.
         /// Throws if no table has the field.
         /// </summary>
         public void MarkUpdated( Transaction transaction )
@@ -1877,11 +1877,9 @@ namespace Dorvara.Utilities.Database
 
                     DataOut( GetTypeDescriptor( typeCur ), transaction, specs );
                 }
-                catch ( Exception )
+                finally
                 {
-                    // On failure the original level is restored before rethrowing.
                     accessLevel = savedLevel;
-                    throw;
                 }
 
                 return;
