@@ -12,7 +12,7 @@ namespace DatabaseTests {
 	// Starts the SQL Server stand-in (stubs/sqlserver/tds_server.py) on a free port with a new data file,
 	// points Functions.ConnectionString at it and creates the tables and the stored procedure.
 	public class DatabaseFixture : IDisposable {
-		public readonly string Dir = Path.Combine(Path.GetTempPath(), "DatabaseTests");
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "DatabaseTests-" + Process.GetCurrentProcess().Id);
 		readonly Process server;
 
 		const string Schema = @"

@@ -10,7 +10,7 @@ using static DatabaseTests.DatabaseFixture;
 namespace DatabaseTests {
 	[Collection("database")]
 	public class PersistenceTests {
-		static readonly CultureInfo en = new CultureInfo("en"), fr = new CultureInfo("fr"), de = new CultureInfo("de");
+		static readonly CultureInfo en = new CultureInfo("en");
 
 		// A book with every kind of field, by an author made in the same transaction, committed.
 		internal static Book NewBook(string code, int pages = 120) {

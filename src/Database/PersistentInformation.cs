@@ -1852,7 +1852,7 @@ namespace Dorvara.Utilities.Database
 
         /// <summary>
         /// Stamps UtcNow into the first table that has dateLastUpdate and writes only that column.
-        /// The level is raised to System for this write only, so the field's WriteAccessLevel cannot block it.
+        /// The level is raised to System so the field's WriteAccessLevel cannot block the write.
         /// Throws if no table has the field.
         /// </summary>
         public void MarkUpdated( Transaction transaction )
