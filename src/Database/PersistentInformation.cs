@@ -1562,7 +1562,7 @@ namespace Dorvara.Utilities.Database
             {
                 commandText.Remove( commandText.Length - 2, 2 );
 
-                commandText.Append( " WHERE " ).Append( PrimaryIdSpecifiers( descriptor, dbCommand ) );
+                commandText.Append( " WHERE " ).Append( PrimaryIdSpecifiers( descriptor, dbCommand ) ).Append( "; " );
             }
 
             foreach ( ParameterInstance prm in custParams )
@@ -1877,11 +1877,9 @@ namespace Dorvara.Utilities.Database
 
                     DataOut( GetTypeDescriptor( typeCur ), transaction, specs );
                 }
-                catch ( Exception )
+                finally
                 {
-                    // On failure the original level is restored before rethrowing.
                     accessLevel = savedLevel;
-                    throw;
                 }
 
                 return;
