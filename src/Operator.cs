@@ -165,6 +165,7 @@ namespace Dorvara.Utilities
 			get { return modulo; }
 		}
 	}
+
 	/// <summary>
 	/// Generic "+" of two values of one type, and the meaning of null for that type.
 	/// </summary>
