@@ -224,7 +224,10 @@ namespace Dorvara.Utilities
 					}
 					else
 					{
-						file = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+						// The log is emptied only once this listener holds it, so a refused open
+						// leaves another writer's log whole.
+						file = File.Open(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+						file.SetLength(0);
 					}
 				}
 				catch

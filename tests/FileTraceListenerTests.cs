@@ -49,8 +49,9 @@ namespace Dorvara.Utilities.Tests {
 		[Fact]
 		public void FallsBackToNumberedNamesAndAppends() {
 			var first = FileTraceListener.Create(dir);
-			var second = FileTraceListener.Create(dir, deleteExistingLog: false);
+			var second = FileTraceListener.Create(dir);
 			second.TraceEvent(null, "src", TraceEventType.Information, 1, "second");
+			Assert.StartsWith("Log begins on ", Read("Trace.log")); // the refused open left the first log whole
 			Assert.True(File.Exists(Path.Combine(dir, "Trace.1.log")));
 			Assert.Contains("second", Read("Trace.1.log"));
 			first.Dispose();

@@ -20,6 +20,7 @@ namespace DatabaseTests {
 			Assert.Equal(string.Empty, node.FindAttribute("missing"));
 			Assert.Equal("sub", node.FindAttributeNode("sub").Name);
 			Assert.Equal("Count", node.FindAttributeNode("count").Name);
+			Assert.Equal("Count", node.FindAttributeNode("Count").Name);
 			Assert.Null(node.FindAttributeNode("missing"));
 			Assert.True(node.FindAttributeBool("flag", false));
 			Assert.False(node.FindAttributeBool("missing", false));

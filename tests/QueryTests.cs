@@ -25,6 +25,7 @@ namespace DatabaseTests {
 				for (int i = 0; i < ids.Length; i++) {
 					var book = new Book { code = (string)codesAndPages[2 * i], pages = (int)codesAndPages[2 * i + 1], dateCreate = DateTime.UtcNow };
 					book.dateLastUpdate = new DateTime(2024, 1, 1).AddDays(i);
+					book.SetValue("name[de]", "Das " + book.code);
 					book.Create(t);
 					ids[i] = book.Id.ToString();
 				}
@@ -79,11 +80,11 @@ namespace DatabaseTests {
 			var p = new SqlParameter("@p", 701);
 			var plain = Functions.Select<Book>(Connection(), AccessLevel.Public, "Items", specs, "WHERE pages = @p ORDER BY code", p);
 			Assert.Equal(new[] { ids[1], "qa", ids[3], "qb", ids[0], "qc", ids[2], "qd" }, plain.Fields);
-			// Paged: rows 2 to 3 in the order asked, and the count of all.
+			// Paged: rows 2 to 3 in the order asked, and the count of all; a multilingual field by its alias.
 			var sc = new SearchContext(null, "code", 2, 3, 0, null, "en") { SortDescending = true };
-			var page = Functions.Select<Book>(Connection(), AccessLevel.Public, "Items", Functions.Decode(new[] { "id", "code", "pages" }, en), null,
+			var page = Functions.Select<Book>(Connection(), AccessLevel.Public, "Items", Functions.Decode(new[] { "id", "code", "pages", "name[de]" }, en), null,
 				"WHERE pages = @p", sc, new SqlParameter("@p", 701));
-			Assert.Equal(new[] { ids[0], "qc", "701", ids[3], "qb", "701" }, page.Fields);
+			Assert.Equal(new[] { ids[0], "qc", "701", "Das qc", ids[3], "qb", "701", "Das qb" }, page.Fields);
 			Assert.Equal(4, page.ResultCount);
 			// The array queries: values of the first columns, by alias, as text, as ints.
 			string sql = "SELECT code AS code__en, pages AS pages__en FROM Items WHERE pages >= @p AND code LIKE 'q%' ORDER BY code";
@@ -123,6 +124,10 @@ namespace DatabaseTests {
 			Functions.RestoreDatabase(Connection(), "test", file);
 			Assert.False(Functions.Exists(Connection(), "Items", "code", "after"));
 			Assert.Equal(new[] { "801" }, Query("SELECT pages FROM Items WHERE id = @id", new SqlParameter("@id", ids[0])));
+			// A backup that isn't there: SQL Server's error, and the data stays.
+			var missing = Assert.Throws<SqlException>(() => Functions.RestoreDatabase(Connection(), "test", Path.Combine(fixture.Dir, "missing.bak")));
+			Assert.Equal(3201, missing.Number);
+			Assert.True(Functions.Exists(Connection(), "Items", "code", "bkup"));
 		}
 	}
 }

@@ -40,7 +40,13 @@ namespace Dorvara.Utilities.Tests {
 			Assert.Equal(new[] { "one", "zwei" }, copy);
 			strings.Dispose();
 			Assert.Empty(strings);
-			Assert.Null(new UnmanagedStringArray(1)[0]); // empty slots read as null
+			var gaps = new UnmanagedStringArray(3);
+			gaps[0] = "one";
+			gaps[2] = "three";
+			Assert.Null(gaps[1]); // empty slots read as null, and match nothing
+			Assert.Equal(2, gaps.IndexOf("three"));
+			Assert.False(gaps.Contains("two"));
+			gaps.Dispose();
 		}
 
 		[Fact]

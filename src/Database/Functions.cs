@@ -73,7 +73,7 @@ namespace Dorvara.Utilities.Database
         {
             foreach (XmlNode childNode in node.ChildNodes)
             {
-                if (childNode.Name != "#comment" && childNode.Name.ToLower() == name)
+                if (childNode.Name != "#comment" && childNode.Name.ToLower() == name.ToLower())
                 {
                     return childNode;
                 }
@@ -301,33 +301,7 @@ namespace Dorvara.Utilities.Database
                         string.Empty) +
                     ") AS rowNumber, COUNT(1) OVER() AS totalCount," + strParamsList + " FROM " + tableName + " " + whereClause;
 
-                string argstr = string.Empty;
-                int idx, antIdx, commaIdx, oidx;
-                idx = strParamsList.IndexOf('.');
-                commaIdx = strParamsList.IndexOf(',');
-                while (idx != -1 || commaIdx != -1)
-                {
-                    string bit = strParamsList.Substring(idx + 1, commaIdx == -1 ? strParamsList.Length - idx - 1 : commaIdx - idx);
-                    antIdx = bit.IndexOf("AS ");
-                    argstr += antIdx != -1 ?  bit.Substring(antIdx + 3) : bit;
-
-                    oidx = commaIdx;
-
-                    if (idx != -1)
-                    {
-                        idx = strParamsList.IndexOf('.', idx + 1);
-                    }
-
-                    if (commaIdx != -1)
-                    {
-                        commaIdx = strParamsList.IndexOf(',', commaIdx + 1);
-                    }
-
-                    if (idx >= commaIdx)
-                    {
-                        idx = oidx;
-                    }
-                }
+                string argstr = string.Join(",", paramSpecifiers.Where(ps => descriptorParameters[ps] != null).Select(CustParamSql));
 
                 selectStr += ") SELECT totalCount, " + argstr + " FROM Res WHERE rowNumber BETWEEN @rangeFrom AND @rangeTo";
             }

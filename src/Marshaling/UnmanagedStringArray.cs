@@ -107,7 +107,7 @@ namespace Dorvara.Utilities.Marshaling
         {
             for (var i = 0; i < array.Count; i++)
             {
-                if (this[i].Equals(item))
+                if (this[i] != null && this[i].Equals(item))
                     return i;
             }
             return -1;

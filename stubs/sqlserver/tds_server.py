@@ -5,7 +5,7 @@
 # in one SQLite file and rewriting the T-SQL that the library and its tests send into SQLite's dialect.
 # Usage: python3 stubs/sqlserver/tds_server.py --port N --data FILE
 #   (--port 0 picks a free port; the server prints "listening on 127.0.0.1:N" once it accepts connections)
-import argparse, datetime as dt, decimal, itertools, json, re, socketserver, sqlite3, struct, uuid
+import argparse, datetime as dt, decimal, itertools, json, os, re, socketserver, sqlite3, struct, uuid
 import xml.etree.ElementTree as ET
 
 D = decimal.Decimal
@@ -54,6 +54,12 @@ def todt(v):
 
 def pname(n):
     return re.sub(r'[\[\]"]', '', str(n)).split('.')[-1].strip().lower()
+
+
+class SqlError(Exception):  # an error with SQL Server's own number
+    def __init__(s, msg, num):
+        Exception.__init__(s, msg)
+        s.num = num
 
 
 class CI(dict):  # T-SQL names are case-insensitive
@@ -475,7 +481,7 @@ class Session(socketserver.BaseRequestHandler):
         try:
             s.run(sql, CI(), 0xfd)
         except Exception as e:
-            s.out += error_tok(str(e) or type(e).__name__) + done(0xfd, 2)
+            s.out += error_tok(str(e) or type(e).__name__, getattr(e, 'num', 50000)) + done(0xfd, 2)
             return
         if s.last is None:
             s.out += done(0xfd)
@@ -496,7 +502,7 @@ class Session(socketserver.BaseRequestHandler):
                     status = s.call(n, params)
                 s.out += b'\x79' + struct.pack('<i', int(py(status) or 0)) + done(0xfe)
             except Exception as e:
-                s.out += error_tok(str(e) or type(e).__name__) + done(0xfe, 2)
+                s.out += error_tok(str(e) or type(e).__name__, getattr(e, 'num', 50000)) + done(0xfe, 2)
             s.nocount = nocount
 
     def tm(s, d):
@@ -577,6 +583,8 @@ class Session(socketserver.BaseRequestHandler):
         if m:
             path = m.group(3)
             path = params[path[1:]] if path.startswith('@') else re.sub(r"^N?'|'$", '', path).replace("''", "'")
+            if m.group(1).upper() == 'RESTORE' and not os.path.isfile(path):
+                raise SqlError("Cannot open backup device '%s'. Operating system error 2(The system cannot find the file specified.)." % path, 3201)
             other = sqlite3.connect(path)
             (s.db.backup(other) if m.group(1).upper() == 'BACKUP' else other.backup(s.db))
             other.close()
