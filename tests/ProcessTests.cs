@@ -15,7 +15,9 @@ namespace Dorvara.Utilities.Tests {
 			Assert.StartsWith("Process exited with code 3", failure.Message);
 			Assert.Contains("oops", failure.Message);
 			Assert.Contains("out", failure.Message);
-			Assert.Throws<TimeoutException>(() => Runtime.Process.Execute("sleep", "2", 200));
+			// The program closes its output first, so no read is left pending when Execute gives up
+			// (Mono can break other handles of the process when it disposes one with a pending read).
+			Assert.Throws<TimeoutException>(() => Runtime.Process.Execute("/bin/sh", "-c \"exec >&- 2>&-; sleep 1\"", 200));
 		}
 	}
 }
