@@ -107,7 +107,8 @@ namespace Dorvara.Utilities.Marshaling
         {
             for (var i = 0; i < array.Count; i++)
             {
-                if (this[i] != null && this[i].Equals(item))
+                var value = this[i];
+                if (value != null && value.Equals(item))
                     return i;
             }
             return -1;

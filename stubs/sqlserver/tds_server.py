@@ -95,6 +95,10 @@ def error_tok(msg, num=50000, cls=16):
     return b'\xaa' + struct.pack('<H', len(body)) + body
 
 
+def error_of(e):  # the ERROR token for an exception: its SQL Server number if it has one
+    return error_tok(str(e) or type(e).__name__, getattr(e, 'num', 50000))
+
+
 META = {'int1': b'\x26\x01', 'int2': b'\x26\x02', 'int4': b'\x26\x04', 'int8': b'\x26\x08', 'bit': b'\x68\x01',
         'flt4': b'\x6d\x04', 'flt8': b'\x6d\x08', 'money': b'\x6e\x08', 'dt4': b'\x6f\x04', 'dt8': b'\x6f\x08',
         'str': b'\xe7\xff\xff' + COLLATION, 'str4k': b'\xe7\x40\x1f' + COLLATION}
@@ -481,7 +485,7 @@ class Session(socketserver.BaseRequestHandler):
         try:
             s.run(sql, CI(), 0xfd)
         except Exception as e:
-            s.out += error_tok(str(e) or type(e).__name__, getattr(e, 'num', 50000)) + done(0xfd, 2)
+            s.out += error_of(e) + done(0xfd, 2)
             return
         if s.last is None:
             s.out += done(0xfd)
@@ -502,7 +506,7 @@ class Session(socketserver.BaseRequestHandler):
                     status = s.call(n, params)
                 s.out += b'\x79' + struct.pack('<i', int(py(status) or 0)) + done(0xfe)
             except Exception as e:
-                s.out += error_tok(str(e) or type(e).__name__, getattr(e, 'num', 50000)) + done(0xfe, 2)
+                s.out += error_of(e) + done(0xfe, 2)
             s.nocount = nocount
 
     def tm(s, d):
