@@ -15,7 +15,7 @@ namespace Dorvara.Utilities {
 		}
 
 		public static System.DateTime FromEpochTime( ulong time ) {
-			return new System.DateTime(1970, 1, 1) + new TimeSpan(0, 0, (int) time);
+			return new System.DateTime(1970, 1, 1).AddSeconds(time);
 		}
 
 		public static ulong IndexOfDate( System.DateTime dateStart, System.DateTime date, TimeSpan interval ) {

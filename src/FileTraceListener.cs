@@ -232,6 +232,7 @@ namespace Dorvara.Utilities
 				}
 				catch
 				{
+					file = null;
 					continue;
 				}
 				break;

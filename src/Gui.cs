@@ -11,15 +11,15 @@ namespace Dorvara.Utilities
 		/// </summary>
 		public static void FitWithinScreenBounds(this Control control, int borderMargins = 0)
 		{
-			if (control.Bounds.X < borderMargins ||
-				control.Bounds.Y < borderMargins ||
-				control.Bounds.X > SystemInformation.VirtualScreen.Width - borderMargins ||
-				control.Bounds.Y > SystemInformation.VirtualScreen.Height - borderMargins)
+			if (control.Bounds.X < SystemInformation.VirtualScreen.Left + borderMargins ||
+				control.Bounds.Y < SystemInformation.VirtualScreen.Top + borderMargins ||
+				control.Bounds.X > SystemInformation.VirtualScreen.Right - borderMargins ||
+				control.Bounds.Y > SystemInformation.VirtualScreen.Bottom - borderMargins)
 			{
 				// Width and height of -1 are ignored because only Location is specified.
 				control.SetBounds(
-					Math.Min(Math.Max(control.Bounds.X, borderMargins), SystemInformation.VirtualScreen.Width - borderMargins),
-					Math.Min(Math.Max(control.Bounds.Y, borderMargins), SystemInformation.VirtualScreen.Height - borderMargins),
+					Math.Min(Math.Max(control.Bounds.X, SystemInformation.VirtualScreen.Left + borderMargins), SystemInformation.VirtualScreen.Right - borderMargins),
+					Math.Min(Math.Max(control.Bounds.Y, SystemInformation.VirtualScreen.Top + borderMargins), SystemInformation.VirtualScreen.Bottom - borderMargins),
 					-1, -1, BoundsSpecified.Location);
 			}
 		}

@@ -147,7 +147,7 @@ namespace Dorvara.Utilities {
 						var bytesReadFor1 = fs1.Read(one, 0, bytesToReadInIteration);
 						var bytesReadFor2 = fs2.Read(two, 0, bytesToReadInIteration);
 						bytesRead += bytesToReadInIteration;
-						if (BitConverter.ToInt64(one, 0) != BitConverter.ToInt64(two, 0)) {
+						if (bytesReadFor1 != bytesReadFor2 || BitConverter.ToInt64(one, 0) != BitConverter.ToInt64(two, 0)) {
 							return false;
 						}
 					}

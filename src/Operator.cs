@@ -15,16 +15,14 @@ namespace Dorvara.Utilities
 		/// <summary>
 		/// Cache of delegates that convert item of one type to item of another.
 		/// </summary>
-		static ConcurrentDictionary<ulong, Delegate> convertOperatorsCache = new ConcurrentDictionary<ulong, Delegate>();
+		static ConcurrentDictionary<Tuple<Type, Type>, Delegate> convertOperatorsCache = new ConcurrentDictionary<Tuple<Type, Type>, Delegate>();
 
 		/// <summary>
 		/// Returns compiled delegate for conversion of TValue objects to TResult objects.
 		/// </summary>
 		public static Delegate GetConvertOperator(Type from, Type to)
 		{
-			// From's hash goes in the low 32 bits and to's hash in the high 32 bits. For example,
-			// hashes 0x10 and 0x20 give 0x0000002000000010.
-			ulong key = ((uint)from.GetHashCode() | ((ulong)(uint)to.GetHashCode() << 32));
+			var key = Tuple.Create(from, to);
 			Delegate d;
 			// Only a cache miss pays for the reflection below.
 			if (!convertOperatorsCache.TryGetValue(key, out d))

@@ -186,6 +186,9 @@ namespace Dorvara.Utilities {
 				result.Add((byte) ((high << 4) + low));
 				i = skipWhiteSpace(i + 2);
 			}
+			if (i < hexDump.Length) {
+				throw new ArgumentException("hexDump");
+			}
 
 			return result.ToArray();
 		}

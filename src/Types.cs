@@ -739,12 +739,11 @@ namespace Dorvara.Utilities
                 {
                     if (ContainsGenericType(genericArgument))
                     {
-                        // Arguments that contain no generic type are left null in this array, so
-                        // MakeGenericType on it throws when a nested and a plain argument are
-                        // mixed.
                         extractedGenericArguments[argumentIndex] = ExtractGenericTypeDefinition(genericArgument, genericArgumentTypesIn, genericArgumentTypesOut);
                         hasNestedGenericArguments = true;
                     }
+                    else
+                        extractedGenericArguments[argumentIndex] = genericArgument;
                     argumentIndex++;
                 }
 
@@ -1004,6 +1003,16 @@ namespace Dorvara.Utilities
 				result = null;
 				return false;
 			}
+			catch (OverflowException)
+			{
+				result = null;
+				return false;
+			}
+			catch (TargetInvocationException)
+			{
+				result = null;
+				return false;
+			}
 		}
 
 		/// <summary>
@@ -1022,16 +1031,15 @@ namespace Dorvara.Utilities
 				Array result = Array.CreateInstance(type, values.Length);
 				for (int i = 0; i < values.Length; i++)
 				{
-					result.SetValue(Convert.ChangeType(values[i], type), i);
+					result.SetValue(Convert.ChangeType(values[i], type, Globalization.EnUsFormatter), i);
 				}
 				return result;
 			}
-			// Primitive values use Convert.ChangeType, which applies the current culture;
-			// non-primitive types need a (string, CultureInfo) constructor, which is given the
-			// en-US formatter.
+			// Primitive values use Convert.ChangeType; non-primitive types need a (string,
+			// CultureInfo) constructor. Both are given the en-US formatter.
 			if (type.IsPrimitive)
 			{
-				return Convert.ChangeType(stringValue, type);
+				return Convert.ChangeType(stringValue, type, Globalization.EnUsFormatter);
 			}
 			else
 			{

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Dorvara.Utilities.Tests {
@@ -15,9 +17,11 @@ namespace Dorvara.Utilities.Tests {
 			Assert.StartsWith("Process exited with code 3", failure.Message);
 			Assert.Contains("oops", failure.Message);
 			Assert.Contains("out", failure.Message);
-			// The program closes its output first, so no read is left pending when Execute gives up
-			// (Mono can break other handles of the process when it disposes one with a pending read).
-			Assert.Throws<TimeoutException>(() => Runtime.Process.Execute("/bin/sh", "-c \"exec >&- 2>&-; sleep 1\"", 200));
+			// On a timeout the program is killed: it never gets to create the file.
+			var marker = Path.Combine(Path.GetTempPath(), "ProcessTests-" + Guid.NewGuid());
+			Assert.Throws<TimeoutException>(() => Runtime.Process.Execute("/bin/sh", "-c \"sleep 1; touch " + marker + "\"", 200));
+			Thread.Sleep(1500);
+			Assert.False(File.Exists(marker));
 		}
 	}
 }

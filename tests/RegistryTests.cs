@@ -29,9 +29,13 @@ namespace Dorvara.Utilities.Tests {
 				if (created)
 					Registry.LocalMachine.DeleteSubKeyTree(ms);
 			}
-			// Without the key, as the method's comment says, the NullReferenceException is not caught.
-			if (created)
-				Assert.Throws<NullReferenceException>(() => Runtime.Process.SetInternetExplorerVersionForWebControlInCurrentProcess(11000));
+			// Without the key, the key is created.
+			if (created) {
+				Assert.True(Runtime.Process.SetInternetExplorerVersionForWebControlInCurrentProcess(11000));
+				using (var key = Registry.LocalMachine.OpenSubKey(path))
+					Assert.Equal(11000, key.GetValue(name));
+				Registry.LocalMachine.DeleteSubKeyTree(ms);
+			}
 		}
 	}
 }

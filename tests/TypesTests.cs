@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 
 namespace Dorvara.Utilities.Tests {
@@ -41,6 +43,7 @@ namespace Dorvara.Utilities.Tests {
 			string specifier;
 			Assert.Equal("int", Types.GetTypeNameWithoutArraySpecifier("int[]", out specifier));
 			Assert.Equal(typeof(int[]), Types.ApplyArraySpecifierToType(typeof(int), specifier));
+			Assert.Equal(typeof(Dictionary<,>).MakeGenericType(typeof(string), typeof(List<>)), typeof(Dictionary<string, List<int>>).ExtractGenericTypeDefinition());
 		}
 
 		[Fact]
@@ -72,6 +75,15 @@ namespace Dorvara.Utilities.Tests {
 			Assert.False(Types.TryGetValueOrValueArrayFromString("{1, y}", typeof(int), out result));
 			Assert.True(Types.TryGetValueOrValueArrayFromString("{1, 2}", typeof(long), out result));
 			Assert.Equal(new[] { 1L, 2L }, result);
+			Assert.False(Types.TryGetValueOrValueArrayFromString("300", typeof(byte), out result)); // overflow
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try {
+				Assert.Equal(1.5, Types.GetValueOrValueArrayFromString("1.5", typeof(double)));
+				Assert.Equal(new[] { 1.5 }, Types.GetValueOrValueArrayFromString("{1.5}", typeof(double)));
+			} finally {
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 
 			Assert.True(typeof(decimal).IsNumericType() && typeof(byte).IsNumericType());
 			Assert.False(typeof(string).IsNumericType() || typeof(bool).IsNumericType());

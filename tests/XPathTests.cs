@@ -62,12 +62,14 @@ namespace Dorvara.Utilities.Tests {
 		public void EvaluatesPredicates() {
 			Assert.Equal("a1", Select("/a[@x]"));
 			Assert.Equal("a1", Select("//a[@n=5]"));
+			Assert.Equal("a1", Select("//a[@n = 5]"));
 			Assert.Equal("a2", Select("//a[@n='6']"));
 			Assert.Equal("a1,d1", Select("/*[#red]"));
 			Assert.Equal("", Select("//a[@x and @n=6]"));
 			Assert.Equal("a2,a3", Select("//a[@x=2 or @n=6]"));
 			Assert.Equal("a1,a2,a3", Select("//a[@x=3 and @n or @n or @x]")); // and binds before or
 			Assert.Equal("bolt,bar", Select("//b[starts-with(@name,'b')]"));
+			Assert.Equal("bolt,bar", Select("//b[starts-with(@name, 'b')]"));
 			Assert.Equal("bolt", Select("/a[@x]/b"));
 			Assert.Equal("bolt,bar", Select("//a[@x]/b"));
 			Assert.Equal("", Select("//a[@n<6]")); // only "=" compares

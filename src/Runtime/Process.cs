@@ -80,6 +80,11 @@ namespace Dorvara.Utilities.Runtime
 						}
 						else
 						{
+							// The program is ended, and its streams read to their end, before the
+							// handlers' wait handles are disposed.
+							if (!process.HasExited)
+								process.Kill();
+							process.WaitForExit();
 							throw new TimeoutException();
 						}
 					}
@@ -102,9 +107,8 @@ namespace Dorvara.Utilities.Runtime
 				var update = false;
 				using (var key = Registry.LocalMachine.OpenSubKey(keyPath, false))
 				{
-					// A missing key makes key null here, and the resulting NullReferenceException
-					// is not caught.
-					var value = key.GetValue(processPath);
+					// A missing key is created below.
+					var value = key?.GetValue(processPath);
 					// This skips the write when the DWORD already matches, because opening for
 					// write may need more rights.
 					if (value == null || !(value is Int32) || (int)value != desiredVersion)
@@ -115,7 +119,7 @@ namespace Dorvara.Utilities.Runtime
 
 				if (update)
 				{
-					using (var key = Registry.LocalMachine.OpenSubKey(keyPath, true))
+					using (var key = Registry.LocalMachine.OpenSubKey(keyPath, true) ?? Registry.LocalMachine.CreateSubKey(keyPath))
 					{
 						key.SetValue(processPath, desiredVersion, RegistryValueKind.DWord);
 					}

@@ -258,8 +258,8 @@ namespace Dorvara.Modeling.XPath {
                 !string.IsNullOrEmpty(operatorMatch.Groups[3].Value)
             ) {
                 // Evaluate left and right of operator
-				object value1 = EvaluatePredicate(xpathSelectable, operatorMatch.Groups[1].Value);
-				object value2 = EvaluatePredicate(xpathSelectable, operatorMatch.Groups[3].Value);
+				object value1 = EvaluatePredicate(xpathSelectable, operatorMatch.Groups[1].Value.Trim());
+				object value2 = EvaluatePredicate(xpathSelectable, operatorMatch.Groups[3].Value.Trim());
 				// Both directions are tried, so a string side is parsed to match a numeric side,
 				// as in "@n=5", where the attribute text "5" becomes the int 5.
 				TryMakeSameType(ref value1, ref value2);
@@ -288,7 +288,7 @@ namespace Dorvara.Modeling.XPath {
 				// The arguments are split on every comma, so a quoted literal that contains a
 				// comma is broken into separate arguments.
 				IList<object> arguments = functionMatch.Groups[2].Value.Split(',')
-					.Select(argument => EvaluatePredicate(xpathSelectable, argument))
+					.Select(argument => EvaluatePredicate(xpathSelectable, argument.Trim()))
 					.ToArray();
 				return EvaluateFunction(functionName, arguments);
 			} else if (
