@@ -37,6 +37,8 @@ namespace Dorvara.Utilities.Tests {
 				Assert.Equal("bolt", part.GetAnsiStringField("Name"));
 				Assert.Null(next.GetAnsiStringField("Name"));
 				Assert.Equal(6, part.GetNestedStructureField<Point>("Where").Y);
+				part.SetField("Where", new Point { X = 7, Y = 8 }); // the write drops the cached copy
+				Assert.Equal(8, part.GetNestedStructureField<Point>("Where").Y);
 				Assert.Equal(4, part.GetPointerFieldAsStructure<Point>("Origin").Y);
 
 				// Pointer fields as wrappers: one (not owning) wrapper per pointer, cached by field.

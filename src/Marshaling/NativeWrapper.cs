@@ -175,7 +175,7 @@ namespace Dorvara.Utilities.Marshaling
 
 		/// <summary>
 		/// The first read of each field is cached by name. Later changes in native memory are not
-		/// seen unless SetField writes that field as an IntPtr.
+		/// seen unless SetField writes that field.
 		/// </summary>
 		public TWrapper GetPointerFieldAsWrapper<TWrapper>(string fieldName) where TWrapper : NativeWrapperBase
 		{
@@ -223,9 +223,8 @@ namespace Dorvara.Utilities.Marshaling
 			var address = GetFieldAddress(fieldName);
 			Marshal.StructureToPtr(value, address, false);
 
-			// Only IntPtr writes drop a cached wrapper or structure. Writes of other field types
-			// leave the cache unchanged.
-			if (HasWrapperMembers && typeof(TField) == typeof(IntPtr))
+			// The write drops any wrapper or structure cached for this field.
+			if (HasWrapperMembers)
 				WrapperMembers.Remove(fieldName);
 		}
 
@@ -241,8 +240,8 @@ namespace Dorvara.Utilities.Marshaling
 		public NativeValueProperty<TField> WrapValueField<TField>(string fieldName, bool readOnly = false) where TField : struct
 		{
 			var result = NativeValueProperty<TField>.Create(this, fieldName, readOnly);
-			// Registering the same field name twice throws. Only properties added here are
-			// reloaded by RefreshAllProperties.
+			// Registering the same field name twice throws. Only properties added here or by
+			// WrapPointerField are reloaded by RefreshAllProperties.
 			nativeProperties.Add(fieldName, result);
 			return result;
 		}
@@ -250,6 +249,7 @@ namespace Dorvara.Utilities.Marshaling
 		public NativeWrapperProperty<TField> WrapPointerField<TField>(string fieldName, bool readOnly = false) where TField : NativeWrapperBase
 		{
 			var result = NativeWrapperProperty<TField>.Create(this, fieldName, readOnly);
+			nativeProperties[fieldName] = result;
 			return result;
 		}
 

@@ -63,7 +63,7 @@ namespace Dorvara.Utilities.Marshaling
             // A zero pointer reads back as null.
             get { return Marshal.PtrToStringUni(array[index]); }
             // StringToHGlobalUni stores a null string as IntPtr.Zero.
-            set { array[index] = Marshal.StringToHGlobalUni(value); }
+            set { Marshal.FreeHGlobal(array[index]); array[index] = Marshal.StringToHGlobalUni(value); }
         }
 
         public bool IsReadOnly
