@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
 using Dorvara.Utilities.Database;
 using Xunit;
 using static DatabaseTests.DatabaseFixture;
@@ -46,6 +48,8 @@ namespace DatabaseTests {
 			Assert.Equal("code: lower-case letters and digits", e.Message);
 			Assert.Equal(-1, bad.Id);
 			Assert.Equal(items, Query("SELECT COUNT(*) FROM Items")[0]);
+			// So does a required field left empty.
+			Assert.Throws<FormatException>(() => Commit(t => new Author().Create(t)));
 		}
 
 		[Fact]
@@ -100,6 +104,12 @@ namespace DatabaseTests {
 			Commit(t => book.DataOut(t, en, "pages", "title.color[fr]", "title.size[en]", "name[de]"));
 			Assert.Equal(new[] { "301", "gamma", "<color><fr xml:lang=\"fr\">vert</fr><en xml:lang=\"en\">red</en></color><size><en xml:lang=\"en\">big</en></size>",
 				"<en xml:lang=\"en\">The gamma</en><de xml:lang=\"de\">Das gamma</de>" }, Query("SELECT pages, code, title, name FROM Items WHERE id = @id", Id(book)));
+			// A named custom or multilingual value whose whole field is still null is written blank.
+			book.title = null;
+			book.name = null;
+			Commit(t => book.DataOut(t, en, "title.color[fr]", "name[de]"));
+			Assert.Equal(new[] { "<color><fr xml:lang=\"fr\"> </fr><en xml:lang=\"en\">red</en></color><size><en xml:lang=\"en\">big</en></size>",
+				"<en xml:lang=\"en\">The gamma</en><de xml:lang=\"de\"> </de>" }, Query("SELECT title, name FROM Items WHERE id = @id", Id(book)));
 			// Formats are checked first; a reader's level or an empty object cannot write.
 			book.code = "Bad!";
 			Assert.Throws<FormatException>(() => Commit(t => book.DataOut(t, en, "code")));
@@ -117,6 +127,23 @@ namespace DatabaseTests {
 			Assert.True(book.LastUpdate(Functions.Decode("title.color", en), ref changed));
 			Assert.Equal(book.dateLastUpdate, changed);
 			Assert.False(book.LastUpdate(Functions.Decode("pages", en), ref changed));
+		}
+
+		class FirstUsedAtOnce<T> : PersistentInformation {
+			[Persistent(pattern = "^[a-z]+$")] public string word;
+		}
+
+		[Fact]
+		public void TypesFirstUsedByManyThreadsAtOnce() {
+			// Each round's type is new to the process, and four threads first use it at once.
+			foreach (Type arg in typeof(int).Assembly.GetExportedTypes().Where(t => t.IsValueType && !t.IsGenericType).Take(40)) {
+				var type = typeof(FirstUsedAtOnce<>).MakeGenericType(arg);
+				var start = new Barrier(4);
+				Task.WaitAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() => {
+					start.SignalAndWait();
+					((PersistentInformation)Activator.CreateInstance(type)).Validate();
+				}, TaskCreationOptions.LongRunning)).ToArray());
+			}
 		}
 
 		[Fact]

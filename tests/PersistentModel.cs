@@ -6,7 +6,7 @@ namespace DatabaseTests {
 	// What a user of the library declares: a referenced class, a base class and a class derived from it.
 	[PersistentClass(tableName = "Authors")]
 	public class Author : PersistentInformation {
-		[Persistent] public string nick;
+		[Persistent(required = true)] public string nick;
 	}
 
 	[PersistentClass(tableName = "Items")]

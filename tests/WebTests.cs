@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Hosting;
 using Dorvara.Utilities.Database;
@@ -62,7 +64,10 @@ namespace DatabaseTests {
 					"<add verb='*' path='*.test' type='DatabaseTests.WebHandler, Dorvara.Utilities.Tests'/></httpHandlers></system.web></configuration>");
 				var host = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", dir);
 				cache = host.CachePath();
-				Assert.Equal("Hello <i>world</i>|(?) nokey|(? language not supported)|&lt;b&gt;A&amp;B&lt;/b&gt;|<b>A&B</b>", host.Get("run.test"));
+				// Requests that first ask for a language at the same time each get it.
+				string expected = "Hello <i>world</i>|(?) nokey|(? language not supported)|&lt;b&gt;A&amp;B&lt;/b&gt;|<b>A&B</b>";
+				var replies = Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() => host.Get("run.test"), TaskCreationOptions.LongRunning))).Result;
+				Assert.Equal(Enumerable.Repeat(expected, 4), replies);
 			} finally {
 				Directory.Delete(dir, true);
 				if (cache != null)

@@ -223,7 +223,7 @@ namespace Dorvara.Utilities.Database
         private static Regex objNotPositivePattern_ = new Regex("[^0-9.]");
         private static Regex objPositivePattern_ = new Regex("^[.][0-9]+$|[0-9]*[.]*[0-9]+$");
         private static Regex objTwoDotPattern_ = new Regex("[0-9]*[.][0-9]*[.][0-9]*");
-        private static Hashtable langDocs_ = new Hashtable();
+        private static Hashtable langDocs_ = Hashtable.Synchronized(new Hashtable());
 
         public const int InvalidInt = 0xFFFFFF;
 
@@ -878,7 +878,7 @@ namespace Dorvara.Utilities.Database
                     doc = new XmlDocument();
                     doc.XmlResolver = null;
                     doc.Load(fn);
-                    langDocs_.Add(lang, doc);
+                    langDocs_[lang] = doc;
                 }
                 else
                 {

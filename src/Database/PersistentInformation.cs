@@ -94,12 +94,15 @@ namespace Dorvara.Utilities.Database
 
         private static PersistentInformationDescriptor GetTypeDescriptor( Type type )
         {
-            if ( !typeDescriptors.ContainsKey( type ) )
+            lock ( typeDescriptors )
             {
-                typeDescriptors.Add( type, new PersistentInformationDescriptor( type ) );
-            }
+                if ( !typeDescriptors.ContainsKey( type ) )
+                {
+                    typeDescriptors.Add( type, new PersistentInformationDescriptor( type ) );
+                }
 
-            return typeDescriptors[type];
+                return typeDescriptors[type];
+            }
         }
 
         // the owner determines the homeLevel of the object safeguarding
@@ -474,9 +477,7 @@ namespace Dorvara.Utilities.Database
             if ( descriptor.IsBase )
             {
                 // The alias newID is the column Create reads.
-                commandText.Append( "SELECT IDENT_CURRENT( '" );
-                commandText.Append( descriptor.DatabaseTableName );
-                commandText.Append( "' ) AS newID;" );
+                commandText.Append( "SELECT SCOPE_IDENTITY() AS newID;" );
             }
 
             dbCommand.CommandText = commandText.ToString();
@@ -935,7 +936,7 @@ namespace Dorvara.Utilities.Database
                     {
                         ParameterInstance prmInst = new ParameterInstance();
                         prmInst.Field = fld;
-                        prmInst.CustomParameters = (CustomParameters)fld.FieldInfo.GetValue( this );
+                        prmInst.CustomParameters = (CustomParameters)fld.FieldInfo.GetValue( this ) ?? new CustomParameters();
                         prmInst.ParameterSpecifier = param;
 
                         paramInstances.Add( prmInst );
@@ -944,7 +945,7 @@ namespace Dorvara.Utilities.Database
                     {
                         ParameterInstance prmInst = new ParameterInstance();
                         prmInst.Field = fld;
-                        prmInst.MultiCultureParameter = (MultiCultureParameter)fld.FieldInfo.GetValue( this );
+                        prmInst.MultiCultureParameter = (MultiCultureParameter)fld.FieldInfo.GetValue( this ) ?? new MultiCultureParameter();
                         prmInst.ParameterSpecifier = param;
 
                         paramInstances.Add( prmInst );
@@ -1017,8 +1018,8 @@ namespace Dorvara.Utilities.Database
             }
         }
         /// <summary>
-        /// An empty value passes when the field is not required. A non-null value must match
-        /// Pattern, and the field's own PatternErrorMessage is used when one is set.
+        /// An empty value passes when the field is not required and fails when it is. A non-null
+        /// value must match Pattern, and the field's own PatternErrorMessage is used when one is set.
         /// </summary>
         protected void Validate( Field field, string val, ParamSpecifier ps )
         {
@@ -1026,6 +1027,11 @@ namespace Dorvara.Utilities.Database
             {
                 // nothing to validate if the data is empty
                 return;
+            }
+
+            if ( val == null || val.ToString() == string.Empty )
+            {
+                throw new FormatException( "'" + field.NameInDatabase + "' is required" );
             }
 
             if ( val != null && field.Pattern != null && !field.Pattern.Match( val ).Success )
@@ -1052,6 +1058,7 @@ namespace Dorvara.Utilities.Database
 
                 if ( custParams == null )
                 {
+                    Validate( field, null, ps );
                     return;
                 }
 
@@ -1084,6 +1091,7 @@ namespace Dorvara.Utilities.Database
                 mlParams = (MultiCultureParameter)val;
                 if ( mlParams == null )
                 {
+                    Validate( field, null, ps );
                     return;
                 }
                 if ( ps.FieldName == null && mlParams.Values != null )
