@@ -589,12 +589,18 @@ namespace Dorvara.Utilities.Database
         public static bool Exists(SqlConnection conn, string tableName, string rowName, string value)
         {
             conn.Open();
-            SqlTransaction transaction = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
-            bool ret = Exists(conn, transaction, tableName, rowName, value);
-            transaction.Commit();
-            conn.Close();
+            try
+            {
+                SqlTransaction transaction = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
+                bool ret = Exists(conn, transaction, tableName, rowName, value);
+                transaction.Commit();
 
-            return ret;
+                return ret;
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         public static bool Exists(SqlConnection conn, SqlTransaction trans, string tableName, string rowName, string value)
@@ -766,12 +772,21 @@ namespace Dorvara.Utilities.Database
                 dbCommand.Connection.Open();
                 dbCommand.Transaction = dbCommand.Connection.BeginTransaction(IsolationLevel.ReadUncommitted);
             }
-            dbCommand.ExecuteNonQuery();
-
-            if (exclConnection)
+            try
             {
-                dbCommand.Transaction.Commit();
-                dbCommand.Connection.Close();
+                dbCommand.ExecuteNonQuery();
+
+                if (exclConnection)
+                {
+                    dbCommand.Transaction.Commit();
+                }
+            }
+            finally
+            {
+                if (exclConnection)
+                {
+                    dbCommand.Connection.Close();
+                }
             }
 
             return prmReturn.Value;
@@ -782,21 +797,27 @@ namespace Dorvara.Utilities.Database
             dbCommand.CommandType = CommandType.StoredProcedure;
             dbCommand.Parameters.Add(prm1);
             dbCommand.Connection.Open();
-            SqlTransaction trans = dbCommand.Connection.BeginTransaction(IsolationLevel.ReadUncommitted);
-            dbCommand.Transaction = trans;
-
-            DateTime res = DateTime.UtcNow;
-            SqlDataReader reader = dbCommand.ExecuteReader();
-            while (reader.Read())
+            try
             {
-                object resCand = reader["res"];
-                res = resCand != DBNull.Value ? Convert.ToDateTime(reader["res"]) : DateTime.UtcNow;
-            }
-            reader.Close();
-            dbCommand.Transaction.Commit();
-            dbCommand.Connection.Close();
+                SqlTransaction trans = dbCommand.Connection.BeginTransaction(IsolationLevel.ReadUncommitted);
+                dbCommand.Transaction = trans;
 
-            return res;
+                DateTime res = DateTime.UtcNow;
+                SqlDataReader reader = dbCommand.ExecuteReader();
+                while (reader.Read())
+                {
+                    object resCand = reader["res"];
+                    res = resCand != DBNull.Value ? Convert.ToDateTime(reader["res"]) : DateTime.UtcNow;
+                }
+                reader.Close();
+                dbCommand.Transaction.Commit();
+
+                return res;
+            }
+            finally
+            {
+                dbCommand.Connection.Close();
+            }
         }
 
         public static string ProcessKeywords(string keywords)

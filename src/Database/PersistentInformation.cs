@@ -834,6 +834,7 @@ namespace Dorvara.Utilities.Database
             }
             catch ( SqlException e )
             {
+                connection.Close();
                 throw new ApplicationException( e.Message + " " + selectCommand.CommandText );
             }
 
@@ -1836,21 +1837,27 @@ namespace Dorvara.Utilities.Database
 
                 SqlConnection newConnection = NewConnection();
                 newConnection.Open();
-                SqlTransaction transaction = newConnection.BeginTransaction( IsolationLevel.ReadUncommitted );
-
-                dbCommand.Connection = newConnection;
-                dbCommand.Transaction = transaction;
-
-                SqlDataReader reader = dbCommand.ExecuteReader();
-
-                while ( reader.Read() )
+                try
                 {
-                    lastUpdate = Convert.ToDateTime( reader["res"] );
-                }
+                    SqlTransaction transaction = newConnection.BeginTransaction( IsolationLevel.ReadUncommitted );
 
-                reader.Close();
-                transaction.Commit();
-                newConnection.Close();
+                    dbCommand.Connection = newConnection;
+                    dbCommand.Transaction = transaction;
+
+                    SqlDataReader reader = dbCommand.ExecuteReader();
+
+                    while ( reader.Read() )
+                    {
+                        lastUpdate = Convert.ToDateTime( reader["res"] );
+                    }
+
+                    reader.Close();
+                    transaction.Commit();
+                }
+                finally
+                {
+                    newConnection.Close();
+                }
 
                 break;
             }
