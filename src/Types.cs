@@ -1003,12 +1003,7 @@ namespace Dorvara.Utilities
 				result = null;
 				return false;
 			}
-			catch (OverflowException)
-			{
-				result = null;
-				return false;
-			}
-			catch (TargetInvocationException)
+			catch (Exception e) when (e is OverflowException || e is TargetInvocationException)
 			{
 				result = null;
 				return false;
