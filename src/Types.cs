@@ -471,11 +471,7 @@ namespace Dorvara.Utilities
 			Match m = UndecoratedGenericClassPattern.Match(typeName);
 			if (m.Success)
 			{
-				string[] genericArguments;
-
-				genericArguments = m.Groups[4].Value.Trim('[', ']').Split(',');
-
-				return genericArguments;
+				return m.Groups[4].Value.Trim('[', ']').Split(',');
 			}
 			return null;
 		}
@@ -488,11 +484,7 @@ namespace Dorvara.Utilities
 			Match m = DecoratedGenericClassPattern.Match(typeName);
 			if (m.Success)
 			{
-				string[] genericArguments;
-
-				genericArguments = m.Groups[2].Value.Split(',');
-                 
-				return genericArguments;
+				return m.Groups[2].Value.Split(',');
 			}
 			return null;
 		}
@@ -681,8 +673,7 @@ namespace Dorvara.Utilities
                     {
                         // Returns on the first match, so the output list holds only the arguments
                         // found up to that point.
-                        var result = ContainsNestedGenericTypeDefinition(ta, genericTypeDefinitionArguments);
-                        if (result)
+                        if (ContainsNestedGenericTypeDefinition(ta, genericTypeDefinitionArguments))
                             return true;
                     }
                 }
