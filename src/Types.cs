@@ -321,7 +321,7 @@ namespace Dorvara.Utilities
                         undecoratedGenericTypeName += ",";
 					}
 					// Removes the trailing comma left by the loop before closing the bracket.
-					undecoratedGenericTypeName = undecoratedGenericTypeName.Substring(0, undecoratedGenericTypeName.Length - 1) + "]"; // remove last , and put ]
+					undecoratedGenericTypeName = undecoratedGenericTypeName.Substring(0, undecoratedGenericTypeName.Length - 1) + "]";
 				}
 
 				return undecoratedGenericTypeName;
