@@ -32,18 +32,15 @@ namespace Dorvara.Utilities {
 		}
 
 		public static int EvalToInteger(string statement) {
-			string s = EvalToString(statement);
-			return Int32.Parse(s.ToString(), Globalization.EnUsFormatter);
+			return Int32.Parse(EvalToString(statement), Globalization.EnUsFormatter);
 		}
 
 		public static double EvalToDouble(string statement) {
-			string s = EvalToString(statement);
-			return Double.Parse(s, Globalization.EnUsFormatter);
+			return Double.Parse(EvalToString(statement), Globalization.EnUsFormatter);
 		}
 
 		public static string EvalToString(string statement) {
-			object o = EvalToObject(statement);
-			return o.ToString();
+			return EvalToObject(statement).ToString();
 		}
 
 		public static object EvalToObject(string statement) {
