@@ -179,7 +179,7 @@ namespace Dorvara.Utilities
 		{
 			// Make sure file name is not empty
 			if (string.IsNullOrWhiteSpace(logFileName))
-				logFileName = "Trace.log";
+				logFileName = DefaultLogFileName;
 			// Make sure directory name is valid
 			if (string.IsNullOrWhiteSpace(logFileDirectory))
 			{

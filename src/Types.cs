@@ -63,7 +63,7 @@ namespace Dorvara.Utilities
 		/// </summary>
 		private static Dictionary<string, WeakReference> types = new Dictionary<string, WeakReference>();
 
-		// file-static for us as user-friendly type names
+		// user-friendly names of system and Dorvara types
         // NOTE: don't change the keys and values - we use keys for converting fullsystem type names to user friendly type names and values for the opposite
         private static readonly Dictionary<string, string> UserFriendlyTypeNames = new Dictionary<string, string> {
 			{ typeof(bool).FullName, "bool" },
@@ -246,7 +246,7 @@ namespace Dorvara.Utilities
 		}
 
 		/// <summary>
-		/// Replaces generic parameters with generic notation (T0..)
+		/// Replaces generic parameters with generic notation (T, or T1, T2, ...)
 		/// </summary>
 		/// <remarks>This method is only meant to work for one level of generic nesting</remarks>
 		public static string ReplaceGenericArgumentInstanceTypesWithGenericTypes(string typeName, string stringWithGenericArguments)
@@ -1040,7 +1040,7 @@ namespace Dorvara.Utilities
 		}
 
 		/// <summary>
-		/// Splits a fully qualified type name into 
+		/// Splits a fully qualified type name into its type name and its assembly name
 		/// </summary>
 		public static void GetTypeAndAssemblyNames([NotNull] string fullTypeName, out string typeName, out string assemblyName)
 		{
