@@ -57,7 +57,7 @@ namespace Dorvara.Utilities.Marshaling
         {
             // Element offset is index times SizeOf(T). For example, index 3 of an 8-byte T is at
             // Address + 24.
-            Marshal.StructureToPtr(value, (IntPtr)array.Address + Marshal.SizeOf(typeof(T)) * index, false);
+            Marshal.StructureToPtr(value, array.Address + Marshal.SizeOf(typeof(T)) * index, false);
         }
         #region Implementation of IEnumerable
 
@@ -92,7 +92,7 @@ namespace Dorvara.Utilities.Marshaling
         {
             get { return array[index]; }
             // Passing true destroys the slot's previous contents before overwriting it.
-            set { Marshal.StructureToPtr(value, (IntPtr)array.Address + Marshal.SizeOf(typeof(T)) * index, true); }
+            set { Marshal.StructureToPtr(value, array.Address + Marshal.SizeOf(typeof(T)) * index, true); }
         }
 
         public bool IsReadOnly
@@ -114,7 +114,7 @@ namespace Dorvara.Utilities.Marshaling
             {
                 var size = Marshal.SizeOf(typeof(T));
                 for (var i = 0; i < array.Count; i++)
-                    Marshal.DestroyStructure((IntPtr)array.Address + size * i, typeof(T));
+                    Marshal.DestroyStructure(array.Address + size * i, typeof(T));
                 Marshal.FreeHGlobal(array.Address);
                 // Resetting to the default wrapper leaves Count at 0 and Address at zero.
                 array = new UnmanagedArrayWrapper<T>();
