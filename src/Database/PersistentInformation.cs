@@ -330,12 +330,10 @@ namespace Dorvara.Utilities.Database
 
                     foreach ( CultureInfo culture in currentParameter.Values.Keys )
                     {
-                        CultureInfo curculture = culture;
-
                         ParameterInstance paramInstance = new ParameterInstance();
                         paramInstance.Field = fieldCur;
                         paramInstance.CustomParameters = custParams;
-                        paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, strCur, curculture );
+                        paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, strCur, culture );
                         listParameterInstances.Add( paramInstance );
                     }
                 }
@@ -352,12 +350,10 @@ namespace Dorvara.Utilities.Database
 
                 foreach ( CultureInfo culture in mlParamCur.Values.Keys )
                 {
-                    CultureInfo curculture = culture;
-
                     ParameterInstance paramInstance = new ParameterInstance();
                     paramInstance.Field = fieldCur;
                     paramInstance.MultiCultureParameter = mlParamCur;
-                    paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, null, curculture );
+                    paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, null, culture );
                     listParameterInstances.Add( paramInstance );
                 }
             }
@@ -856,9 +852,7 @@ namespace Dorvara.Utilities.Database
                 // AccessMembers binds the object.
                 if ( data.Tables[0].Columns["id"] != null )
                 {
-                    object tempid = row["id"];
-
-                    id = Convert.ToInt32( tempid.ToString() );
+                    id = Convert.ToInt32( row["id"].ToString() );
                 }
 
                 // accessLevel is already set at this point, because FillFromRow uses it to filter
@@ -1070,14 +1064,11 @@ namespace Dorvara.Utilities.Database
                     // enumerate all
                     foreach ( MultiCultureParameter cur in custParams.Parameters.Values )
                     {
-                        MultiCultureParameter curPara = cur;
-
-                        if ( curPara.Values != null )
+                        if ( cur.Values != null )
                         {
-                            foreach ( string strCur in curPara.Values.Values )
+                            foreach ( string strCur in cur.Values.Values )
                             {
-                                string temp = strCur;
-                                Validate( field, temp, ps );
+                                Validate( field, strCur, ps );
                             }
                         }
                     }
@@ -1099,8 +1090,7 @@ namespace Dorvara.Utilities.Database
                 {
                     foreach ( string strCur in mlParams.Values.Values )
                     {
-                        string temp = strCur;
-                        Validate( field, temp, ps );
+                        Validate( field, strCur, ps );
                     }
                     return;
                 }
@@ -1131,9 +1121,8 @@ namespace Dorvara.Utilities.Database
                 {
                     // scroll through params of the class
                     // not parameters of parents in this case because main tables don't contain any info
-                    foreach ( Parameter para in descriptor.AllParameters.Values )
+                    foreach ( Parameter param in descriptor.AllParameters.Values )
                     {
-                        Parameter param = para;
                         if ( param.Type != ParameterType.Field )
                         {
                             continue;
