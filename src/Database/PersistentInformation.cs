@@ -1018,13 +1018,13 @@ namespace Dorvara.Utilities.Database
         /// </summary>
         protected void Validate( Field field, string val, ParamSpecifier ps )
         {
-            if ( ( val == null || val.ToString() == string.Empty ) && !field.IsRequired )
+            if ( ( val == null || val == string.Empty ) && !field.IsRequired )
             {
                 // nothing to validate if the data is empty
                 return;
             }
 
-            if ( val == null || val.ToString() == string.Empty )
+            if ( val == null || val == string.Empty )
             {
                 throw new FormatException( "'" + field.NameInDatabase + "' is required" );
             }
