@@ -1586,7 +1586,6 @@ namespace Dorvara.Utilities.Database
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "insert if(empty((/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "/" ).Append( prm.ParameterSpecifier.Culture ).Append( ")[1])) then <" ).Append( prm.ParameterSpecifier.Culture ).Append( " xml:lang=\"" ).Append( prm.ParameterSpecifier.Culture ).Append( "\">.</" ).Append( prm.ParameterSpecifier.Culture ).Append( "> else() as last into (/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( ")[1]')" )
                         .Append( " WHERE id = @id; " );
-                    // creating the nodes
 
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "replace value of (/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "/" ).Append( prm.ParameterSpecifier.Culture ).Append( "/text())[1] with sql:variable(\"@" ).Append( prm.ParameterSpecifier.FieldName ).Append( "__" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "__" ).Append( prm.ParameterSpecifier.Culture ).Append( "\")')" )
@@ -1598,7 +1597,6 @@ namespace Dorvara.Utilities.Database
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "insert if(empty((/" ).Append( prm.ParameterSpecifier.Culture ).Append( ")[1])) then <" ).Append( prm.ParameterSpecifier.Culture ).Append( " xml:lang=\"" ).Append( prm.ParameterSpecifier.Culture ).Append( "\">.</" ).Append( prm.ParameterSpecifier.Culture ).Append( "> else() as last into (/)')" )
                         .Append( " WHERE id = @id; " );
-                    // creating the nodes
 
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "replace value of (/" ).Append( prm.ParameterSpecifier.Culture ).Append( "/text())[1] with sql:variable(\"@" ).Append( prm.ParameterSpecifier.FieldName ).Append( "__" ).Append( prm.ParameterSpecifier.Culture ).Append( "\")')" )
