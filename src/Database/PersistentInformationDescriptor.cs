@@ -28,7 +28,7 @@ namespace Dorvara.Utilities.Database
             ChangeTrackers = new Dictionary<string, PropertyInfo>();
 
             foreach (FieldInfo fieldInfo in fields) {
-                Type localType = fieldInfo.FieldType;
+                Type fieldType = fieldInfo.FieldType;
                 DataAccessAttribute[] dataAccess = (DataAccessAttribute[])fieldInfo.GetCustomAttributes(typeof(DataAccessAttribute), false);
                 PersistentAttribute[] persistent = (PersistentAttribute[])fieldInfo.GetCustomAttributes(typeof(PersistentAttribute), false);
                 // Persistent takes precedence, so a field that also has DataAccess is recorded as
@@ -49,7 +49,7 @@ namespace Dorvara.Utilities.Database
                     field.AllowXml = firstItem.allowXml;
                     // A reference to another persistent class is stored as a key column, e.g.
                     // field "owner" becomes "idOwner".
-                    if (localType.IsSubclassOf(typeof(PersistentInformation)))
+                    if (fieldType.IsSubclassOf(typeof(PersistentInformation)))
                         field.NameInDatabase = "id" + fieldInfo.Name[0].ToString().ToUpper() + fieldInfo.Name.Remove(0, 1);
                     else {
                         field.NameInDatabase = fieldInfo.Name;
@@ -60,9 +60,9 @@ namespace Dorvara.Utilities.Database
                     field.Name = fieldInfo.Name;
                     // Custom and multi-culture fields go to their own maps instead of Fields, but
                     // every persistent field is still entered in AllParameters.
-                    if (localType == typeof(CustomParameters))
+                    if (fieldType == typeof(CustomParameters))
                         CustParams.Add(fieldInfo.Name, field);
-                    else if (localType == typeof(MultiCultureParameter))
+                    else if (fieldType == typeof(MultiCultureParameter))
                         MLParams.Add(fieldInfo.Name, field);
                     else
                         Fields.Add(fieldInfo.Name, field);
