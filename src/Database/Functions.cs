@@ -506,14 +506,14 @@ namespace Dorvara.Utilities.Database
                 selectCommand.Transaction = trans;
             }
 
-            SqlDataAdapter custDA = new SqlDataAdapter(selectCommand);
+            SqlDataAdapter adapter = new SqlDataAdapter(selectCommand);
 
             // Create new DataSet to hold information from the data source.
-            DataSet custDS = new DataSet();
+            DataSet dataSet = new DataSet();
 
             try
             {
-                custDA.Fill(custDS);
+                adapter.Fill(dataSet);
             }
             catch (Exception e)
             {
@@ -527,9 +527,9 @@ namespace Dorvara.Utilities.Database
                 selectCommand.Connection.Close();
             }
 
-            if (custDS.Tables.Count > 0 && custDS.Tables[0].Rows.Count > 0)
+            if (dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
             {
-                return custDS.Tables[0].Rows;
+                return dataSet.Tables[0].Rows;
             }
 
             return null;
@@ -571,16 +571,16 @@ namespace Dorvara.Utilities.Database
             }
             int[] iRet = new int[0];
 
-            DataRowCollection customers = ArrayQueryRows(selectCommand, exclConnection);
+            DataRowCollection rows = ArrayQueryRows(selectCommand, exclConnection);
 
-            if (customers != null)
+            if (rows != null)
             {
                 // Return values
-                iRet = new int[customers.Count];
-                for (int i = 0; i < customers.Count; i++)
+                iRet = new int[rows.Count];
+                for (int i = 0; i < rows.Count; i++)
                 {
-                    DataRow customer = customers[i];
-                    iRet[i] = Convert.ToInt32(customer[0].ToString());
+                    DataRow row = rows[i];
+                    iRet[i] = Convert.ToInt32(row[0].ToString());
                 }
             }
             return iRet;
@@ -619,14 +619,14 @@ namespace Dorvara.Utilities.Database
             selectCommand.Transaction = trans;
 
             // Create new DataAdapter
-            SqlDataAdapter custDA = new SqlDataAdapter(selectCommand);
+            SqlDataAdapter adapter = new SqlDataAdapter(selectCommand);
 
             // Create new DataSet to hold information from the data source.
-            DataSet custDS = new DataSet();
+            DataSet dataSet = new DataSet();
 
-            custDA.Fill(custDS);
+            adapter.Fill(dataSet);
 
-            if (custDS.Tables.Count > 0 && custDS.Tables[0].Rows.Count > 0)
+            if (dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
             {
                 return true;
             }
