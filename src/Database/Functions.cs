@@ -827,15 +827,12 @@ namespace Dorvara.Utilities.Database
                 return "*";
             }
 
-            Ewbi.FullTextSearch fts = new Ewbi.FullTextSearch(keywords);
-
-            return fts.NormalForm;
+            return new Ewbi.FullTextSearch(keywords).NormalForm;
         }
 
         public static int LangLCID(string langISO6391)
         {
-            var ci = new System.Globalization.CultureInfo(langISO6391 == null ? "en" : langISO6391);
-            return ci.LCID;
+            return new System.Globalization.CultureInfo(langISO6391 == null ? "en" : langISO6391).LCID;
         }
 
         public static ParamSpecifier Decode(string paramSpecifier, System.Globalization.CultureInfo culture)
