@@ -15,10 +15,10 @@ namespace Dorvara.Utilities.Database
     /// This class is the universal way to access the database.
     /// 
     /// If your table has primary key then
-    /// By default the openInformation object
+    /// By default the PersistentInformation object
     /// reads an object from the database by it's primary key,
     /// therefore for this to work, all other classes must be listed in the data descriptor as a "Shadow"
-    /// parameter which means that openInformation doesn't insert these values into an sql query, and no other
+    /// parameter which means that PersistentInformation doesn't insert these values into an sql query, and no other
     /// keys can be declared in a valid descriptor.
     /// </summary>
     [Serializable]
