@@ -15,10 +15,10 @@ namespace Dorvara.Utilities.Database
     /// This class is the universal way to access the database.
     /// 
     /// If your table has primary key then
-    /// By default the openInformation object
+    /// By default the PersistentInformation object
     /// reads an object from the database by it's primary key,
     /// therefore for this to work, all other classes must be listed in the data descriptor as a "Shadow"
-    /// parameter which means that openInformation doesn't insert these values into an sql query, and no other
+    /// parameter which means that PersistentInformation doesn't insert these values into an sql query, and no other
     /// keys can be declared in a valid descriptor.
     /// </summary>
     [Serializable]
@@ -330,12 +330,10 @@ namespace Dorvara.Utilities.Database
 
                     foreach ( CultureInfo culture in currentParameter.Values.Keys )
                     {
-                        CultureInfo curculture = culture;
-
                         ParameterInstance paramInstance = new ParameterInstance();
                         paramInstance.Field = fieldCur;
                         paramInstance.CustomParameters = custParams;
-                        paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, strCur, curculture );
+                        paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, strCur, culture );
                         listParameterInstances.Add( paramInstance );
                     }
                 }
@@ -352,12 +350,10 @@ namespace Dorvara.Utilities.Database
 
                 foreach ( CultureInfo culture in mlParamCur.Values.Keys )
                 {
-                    CultureInfo curculture = culture;
-
                     ParameterInstance paramInstance = new ParameterInstance();
                     paramInstance.Field = fieldCur;
                     paramInstance.MultiCultureParameter = mlParamCur;
-                    paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, null, curculture );
+                    paramInstance.ParameterSpecifier = new ParamSpecifier( fieldCur.NameInDatabase, null, culture );
                     listParameterInstances.Add( paramInstance );
                 }
             }
@@ -856,9 +852,7 @@ namespace Dorvara.Utilities.Database
                 // AccessMembers binds the object.
                 if ( data.Tables[0].Columns["id"] != null )
                 {
-                    object tempid = row["id"];
-
-                    id = Convert.ToInt32( tempid.ToString() );
+                    id = Convert.ToInt32( row["id"].ToString() );
                 }
 
                 // accessLevel is already set at this point, because FillFromRow uses it to filter
@@ -1024,13 +1018,13 @@ namespace Dorvara.Utilities.Database
         /// </summary>
         protected void Validate( Field field, string val, ParamSpecifier ps )
         {
-            if ( ( val == null || val.ToString() == string.Empty ) && !field.IsRequired )
+            if ( ( val == null || val == string.Empty ) && !field.IsRequired )
             {
                 // nothing to validate if the data is empty
                 return;
             }
 
-            if ( val == null || val.ToString() == string.Empty )
+            if ( val == null || val == string.Empty )
             {
                 throw new FormatException( "'" + field.NameInDatabase + "' is required" );
             }
@@ -1070,14 +1064,11 @@ namespace Dorvara.Utilities.Database
                     // enumerate all
                     foreach ( MultiCultureParameter cur in custParams.Parameters.Values )
                     {
-                        MultiCultureParameter curPara = cur;
-
-                        if ( curPara.Values != null )
+                        if ( cur.Values != null )
                         {
-                            foreach ( string strCur in curPara.Values.Values )
+                            foreach ( string strCur in cur.Values.Values )
                             {
-                                string temp = strCur;
-                                Validate( field, temp, ps );
+                                Validate( field, strCur, ps );
                             }
                         }
                     }
@@ -1099,8 +1090,7 @@ namespace Dorvara.Utilities.Database
                 {
                     foreach ( string strCur in mlParams.Values.Values )
                     {
-                        string temp = strCur;
-                        Validate( field, temp, ps );
+                        Validate( field, strCur, ps );
                     }
                     return;
                 }
@@ -1131,9 +1121,8 @@ namespace Dorvara.Utilities.Database
                 {
                     // scroll through params of the class
                     // not parameters of parents in this case because main tables don't contain any info
-                    foreach ( Parameter para in descriptor.AllParameters.Values )
+                    foreach ( Parameter param in descriptor.AllParameters.Values )
                     {
-                        Parameter param = para;
                         if ( param.Type != ParameterType.Field )
                         {
                             continue;
@@ -1597,7 +1586,6 @@ namespace Dorvara.Utilities.Database
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "insert if(empty((/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "/" ).Append( prm.ParameterSpecifier.Culture ).Append( ")[1])) then <" ).Append( prm.ParameterSpecifier.Culture ).Append( " xml:lang=\"" ).Append( prm.ParameterSpecifier.Culture ).Append( "\">.</" ).Append( prm.ParameterSpecifier.Culture ).Append( "> else() as last into (/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( ")[1]')" )
                         .Append( " WHERE id = @id; " );
-                    // creating the nodes
 
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "replace value of (/" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "/" ).Append( prm.ParameterSpecifier.Culture ).Append( "/text())[1] with sql:variable(\"@" ).Append( prm.ParameterSpecifier.FieldName ).Append( "__" ).Append( prm.ParameterSpecifier.ParameterName ).Append( "__" ).Append( prm.ParameterSpecifier.Culture ).Append( "\")')" )
@@ -1609,7 +1597,6 @@ namespace Dorvara.Utilities.Database
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "insert if(empty((/" ).Append( prm.ParameterSpecifier.Culture ).Append( ")[1])) then <" ).Append( prm.ParameterSpecifier.Culture ).Append( " xml:lang=\"" ).Append( prm.ParameterSpecifier.Culture ).Append( "\">.</" ).Append( prm.ParameterSpecifier.Culture ).Append( "> else() as last into (/)')" )
                         .Append( " WHERE id = @id; " );
-                    // creating the nodes
 
                     commandText.Append( "UPDATE " ).Append( descriptor.DatabaseTableName ).Append( " SET " ).Append( prm.ParameterSpecifier.FieldName )
                         .Append( ".modify('" ).Append( "replace value of (/" ).Append( prm.ParameterSpecifier.Culture ).Append( "/text())[1] with sql:variable(\"@" ).Append( prm.ParameterSpecifier.FieldName ).Append( "__" ).Append( prm.ParameterSpecifier.Culture ).Append( "\")')" )
