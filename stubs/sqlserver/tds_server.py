@@ -210,7 +210,7 @@ def rvalue(r):  # TYPE_INFO then the value of an RPC parameter
             return None
         if t in (0xe7, 0xef, 0x63, 0xf1):
             return raw.decode('utf-16-le').lstrip('\ufeff')
-        return raw.decode('cp1252') if t in (0xa7, 0xaf, 0x23) else bytes(raw)
+        return raw.decode('cp1252') if t in (0xa7, 0xaf, 0x23) else raw
     else:
         raise ValueError('unsupported parameter type 0x%02x' % t)
     raw = r.take(n)
@@ -231,7 +231,7 @@ def rvalue(r):  # TYPE_INFO then the value of an RPC parameter
         v = D(int.from_bytes(raw[1:], 'little')).scaleb(-scale)
         return v if raw[0] else -v
     if t == 0x24:
-        return str(uuid.UUID(bytes_le=bytes(raw)))
+        return str(uuid.UUID(bytes_le=raw))
     days = int.from_bytes(raw[-3:], 'little')  # date, datetime2
     return dt.datetime(1, 1, 1) + dt.timedelta(days=days, microseconds=int.from_bytes(raw[:-3], 'little') * 10 ** 6 // 10 ** scale)
 
