@@ -15,18 +15,18 @@ TXIDS = itertools.count(1)
 SPIDS = itertools.count(51)
 
 
-class Tv:  # a value read from a column with a declared type: its kind and raw text
+class TypedValue:  # a value read from a column with a declared type: its kind and raw text
     __slots__ = ('k', 'v')
 
-    def __init__(s, k, v):
-        s.k, s.v = k, v
+    def __init__(self, k, v):
+        self.k, self.v = k, v
 
 
 KINDS = {'INT': 'int4', 'INTEGER': 'int4', 'BIGINT': 'int8', 'SMALLINT': 'int2', 'TINYINT': 'int1', 'BIT': 'bit',
          'FLOAT': 'flt8', 'REAL': 'flt4', 'MONEY': 'money', 'SMALLMONEY': 'money', 'DECIMAL': 'dec', 'NUMERIC': 'dec',
          'DATETIME': 'dt8', 'DATETIME2': 'dt8', 'DATE': 'dt8', 'SMALLDATETIME': 'dt4'}
 for _n in list(KINDS) + ['NVARCHAR', 'VARCHAR', 'NCHAR', 'CHAR', 'NTEXT', 'TEXT', 'XML', 'UNIQUEIDENTIFIER']:
-    sqlite3.register_converter(_n, lambda b, k=KINDS.get(_n, 'str'): Tv(k, b))
+    sqlite3.register_converter(_n, lambda b, k=KINDS.get(_n, 'str'): TypedValue(k, b))
 
 
 def declkind(decl):
@@ -34,8 +34,8 @@ def declkind(decl):
     return KINDS.get(m.group(1).upper(), 'str') if m else None
 
 
-def py(v):
-    v = v.v if isinstance(v, Tv) else v
+def plain(v):
+    v = v.v if isinstance(v, TypedValue) else v
     return v.decode('utf-8', 'replace') if isinstance(v, bytes) else v
 
 
@@ -48,7 +48,7 @@ def sqlv(v):  # a parameter value as SQLite stores it
 
 
 def todt(v):
-    v = py(v)
+    v = plain(v)
     return v if isinstance(v, dt.datetime) else dt.datetime.fromisoformat(str(v).strip())
 
 
@@ -57,27 +57,27 @@ def pname(n):
 
 
 class SqlError(Exception):  # an error with SQL Server's own number
-    def __init__(s, msg, num):
-        Exception.__init__(s, msg)
-        s.num = num
+    def __init__(self, msg, num):
+        Exception.__init__(self, msg)
+        self.num = num
 
 
-class CI(dict):  # T-SQL names are case-insensitive
-    def __missing__(s, k):
-        for kk, v in s.items():
+class CaseInsensitiveDict(dict):  # T-SQL names are case-insensitive
+    def __missing__(self, k):
+        for kk, v in self.items():
             if kk.lower() == k.lower():
                 return v
         raise KeyError('Must declare the scalar variable "@%s".' % k)
 
 
 # ---- tokens -------------------------------------------------------------------------------------
-def bv(s):
-    b = s.encode('utf-16-le')
+def bv(text):
+    b = text.encode('utf-16-le')
     return bytes([len(b) // 2]) + b
 
 
-def usv(s):
-    b = s.encode('utf-16-le')
+def usv(text):
+    b = text.encode('utf-16-le')
     return struct.pack('<H', len(b) // 2) + b
 
 
@@ -105,7 +105,7 @@ META = {'int1': b'\x26\x01', 'int2': b'\x26\x02', 'int4': b'\x26\x04', 'int8': b
 
 
 def enc(kind, v, scale):
-    v = py(v)
+    v = plain(v)
     if kind == 'str4k':
         if v is None:
             return b'\xff\xff'
@@ -141,29 +141,29 @@ def enc(kind, v, scale):
 
 
 # ---- requests -----------------------------------------------------------------------------------
-class R:
-    def __init__(s, b, p=0):
-        s.b, s.p = b, p
+class Reader:
+    def __init__(self, b, p=0):
+        self.b, self.p = b, p
 
-    def take(s, n):
-        s.p += n
-        return s.b[s.p - n:s.p]
+    def take(self, n):
+        self.p += n
+        return self.b[self.p - n:self.p]
 
-    def u8(s):
-        return s.take(1)[0]
+    def u8(self):
+        return self.take(1)[0]
 
-    def un(s, f):
-        return struct.unpack(f, s.take(struct.calcsize(f)))[0]
+    def un(self, f):
+        return struct.unpack(f, self.take(struct.calcsize(f)))[0]
 
-    def plp(s):
-        if s.un('<Q') == 0xFFFFFFFFFFFFFFFF:
+    def plp(self):
+        if self.un('<Q') == 0xFFFFFFFFFFFFFFFF:
             return None
         out = b''
         while True:
-            n = s.un('<I')
+            n = self.un('<I')
             if not n:
                 return out
-            out += s.take(n)
+            out += self.take(n)
 
 
 FIXED = {0x1f: 0, 0x30: 1, 0x32: 1, 0x34: 2, 0x38: 4, 0x3a: 4, 0x3b: 4, 0x3c: 8, 0x3d: 8, 0x3e: 8, 0x7a: 4, 0x7f: 8}
@@ -237,7 +237,7 @@ def rvalue(r):  # TYPE_INFO then the value of an RPC parameter
 
 
 def parse_rpc(d):
-    r, calls = R(d, struct.unpack_from('<I', d)[0]), []
+    r, calls = Reader(d, struct.unpack_from('<I', d)[0]), []
     while r.p < len(d):
         n = r.un('<H')
         name = r.un('<H') if n == 0xFFFF else r.take(n * 2).decode('utf-16-le')
@@ -339,7 +339,7 @@ def xfind(node, path):
 def xml_value(x, q, typ):
     if x is None:
         return None
-    root = xparse(py(x))
+    root = xparse(plain(x))
     m = re.fullmatch(r'\s*if\s*\(\s*%s\s*\)\s*then\s*%s\s*else\s*%s\s*' % (XQ, XQ, XQ), q)
     if m:
         node = xfind(root, m[2]) if xfind(root, m[1]) is not None else xfind(root, m[3])
@@ -358,7 +358,7 @@ def xml_value(x, q, typ):
 def xml_modify(x, dml, var):
     if x is None:
         return None
-    root = xparse(py(x))
+    root = xparse(plain(x))
     m = re.fullmatch(r'\s*insert\s+if\s*\(\s*empty\s*\(\s*%s\s*\)\s*\)\s*then\s+(.+?)\s+else\s*\(\s*\)\s+as\s+last\s+into\s+'
                      r'\(\s*([\w/]*)\s*\)(?:\s*\[1\])?\s*' % XQ, dml, re.S)
     if m:
@@ -375,79 +375,79 @@ def xml_modify(x, dml, var):
             raise ValueError('unsupported XML DML: ' + dml)
         node, val = xfind(root, m[1]), var if m[2] is None else m[2]
         if node is not None and node.text:  # like SQL Server: no text node, nothing replaced
-            node.text = '' if val is None else str(py(val))
+            node.text = '' if val is None else str(plain(val))
     return (root.text if root.text and root.text.strip() else '') + ''.join(ET.tostring(c, encoding='unicode') for c in root)
 
 
 # ---- one client connection ----------------------------------------------------------------------
 class Session(socketserver.BaseRequestHandler):
-    def handle(s):
-        s.db = sqlite3.connect(s.server.data, timeout=10, isolation_level=None, detect_types=sqlite3.PARSE_DECLTYPES)
-        for name, n, f in (('xml_value', 3, xml_value), ('xml_modify', 3, xml_modify), ('IDENT_CURRENT', 1, s.ident),
+    def handle(self):
+        self.db = sqlite3.connect(self.server.data, timeout=10, isolation_level=None, detect_types=sqlite3.PARSE_DECLTYPES)
+        for name, n, f in (('xml_value', 3, xml_value), ('xml_modify', 3, xml_modify), ('IDENT_CURRENT', 1, self.ident),
                            ('GETDATE', 0, lambda: sqlv(dt.datetime.now()))):
-            s.db.create_function(name, n, f)
-        s.db.execute('PRAGMA synchronous=NORMAL')
-        s.txd, s.nocount, s.psize, s.dv, s.spid = b'\0' * 8, False, 4096, None, next(SPIDS)
+            self.db.create_function(name, n, f)
+        self.db.execute('PRAGMA synchronous=NORMAL')
+        self.txd, self.nocount, self.psize, self.dv, self.spid = b'\0' * 8, False, 4096, None, next(SPIDS)
         try:
             while True:
-                typ, status, d = s.recv()
+                typ, status, d = self.recv()
                 if typ is None:
                     break
-                s.out, s.last = bytearray(), None
+                self.out, self.last = bytearray(), None
                 if status & 0x18 and typ in (1, 3, 14):
-                    s.reset(status & 0x08)
+                    self.reset(status & 0x08)
                 if typ == 18:
-                    s.out += s.prelogin()
+                    self.out += self.prelogin()
                 elif typ == 16:
-                    s.login(d)
+                    self.login(d)
                 elif typ == 1:
-                    s.batch(d[struct.unpack_from('<I', d)[0]:].decode('utf-16-le'))
+                    self.batch(d[struct.unpack_from('<I', d)[0]:].decode('utf-16-le'))
                 elif typ == 3:
-                    s.rpc(d)
+                    self.rpc(d)
                 elif typ == 14:
-                    s.tm(d)
+                    self.tm(d)
                 elif typ == 6:
-                    s.out += done(0xfd, 0x20)
+                    self.out += done(0xfd, 0x20)
                 else:
-                    s.out += error_tok('unsupported packet type %d' % typ) + done(0xfd, 2)
-                s.send(s.out)
+                    self.out += error_tok('unsupported packet type %d' % typ) + done(0xfd, 2)
+                self.send(self.out)
         except (ConnectionError, OSError):
             pass
         finally:
-            if s.db.in_transaction:
-                s.db.rollback()
-            s.db.close()
+            if self.db.in_transaction:
+                self.db.rollback()
+            self.db.close()
 
-    def recv(s):
+    def recv(self):
         data, typ, status = b'', None, 0
         while True:
-            h = s.readn(8)
+            h = self.readn(8)
             if h is None:
                 return None, 0, b''
             t, st, ln = struct.unpack('>BBH', h[:4])
             if typ is None:
                 typ, status = t, st
-            data += s.readn(ln - 8) or b''
+            data += self.readn(ln - 8) or b''
             if st & 1:
                 return typ, status, data
 
-    def readn(s, n):
+    def readn(self, n):
         b = b''
         while len(b) < n:
-            c = s.request.recv(n - len(b))
+            c = self.request.recv(n - len(b))
             if not c:
                 return None
             b += c
         return b
 
-    def send(s, payload):
-        size, pid = s.psize - 8, 1
+    def send(self, payload):
+        size, pid = self.psize - 8, 1
         chunks = [payload[i:i + size] for i in range(0, len(payload), size)] or [b'']
         for i, c in enumerate(chunks):
             last = i == len(chunks) - 1
-            s.request.sendall(struct.pack('>BBHHBB', 4, 1 if last else 0, len(c) + 8, s.spid, (pid + i) % 256, 0) + c)
+            self.request.sendall(struct.pack('>BBHHBB', 4, 1 if last else 0, len(c) + 8, self.spid, (pid + i) % 256, 0) + c)
 
-    def prelogin(s):
+    def prelogin(self):
         opts = [(0, bytes([13, 0, 0x10, 0, 0, 0])), (1, b'\x02'), (2, b'\x00'), (4, b'\x00')]  # encryption: not supported
         hdr, data, off = b'', b'', 5 * len(opts) + 1
         for t, v in opts:
@@ -455,134 +455,134 @@ class Session(socketserver.BaseRequestHandler):
             data += v
         return hdr + b'\xff' + data
 
-    def login(s, d):
-        s.psize = min(max(struct.unpack_from('<I', d, 8)[0], 512), 32767)
+    def login(self, d):
+        self.psize = min(max(struct.unpack_from('<I', d, 8)[0], 512), 32767)
         ib, cch = struct.unpack_from('<HH', d, 68)
         db = d[ib:ib + 2 * cch].decode('utf-16-le') or 'master'
         ack = b'\x01' + bytes([0x74, 0, 0, 4]) + bv('Microsoft SQL Server') + bytes([13, 0, 0x10, 0])
-        s.out += envchange(1, db, 'master') + envchange(7, COLLATION, b'') + b'\xad' + struct.pack('<H', len(ack)) + ack
-        s.out += envchange(4, str(s.psize), str(s.psize)) + done(0xfd)
+        self.out += envchange(1, db, 'master') + envchange(7, COLLATION, b'') + b'\xad' + struct.pack('<H', len(ack)) + ack
+        self.out += envchange(4, str(self.psize), str(self.psize)) + done(0xfd)
 
-    def reset(s, tran):
-        if tran and s.db.in_transaction:
-            s.db.rollback()
-        s.nocount = False
-        s.out += envchange(18, b'', b'')
+    def reset(self, tran):
+        if tran and self.db.in_transaction:
+            self.db.rollback()
+        self.nocount = False
+        self.out += envchange(18, b'', b'')
 
-    def ident(s, table):
+    def ident(self, table):
         try:
-            r = s.db.execute('SELECT seq FROM sqlite_sequence WHERE lower(name) = ?', (pname(table),)).fetchone()
+            r = self.db.execute('SELECT seq FROM sqlite_sequence WHERE lower(name) = ?', (pname(table),)).fetchone()
         except sqlite3.Error:
             r = None
-        return py(r[0]) if r else None
+        return plain(r[0]) if r else None
 
-    def done(s, tok, status, cmd=0, count=0):
-        s.last = len(s.out)
-        s.out += done(tok, status, cmd, count)
+    def done(self, tok, status, cmd=0, count=0):
+        self.last = len(self.out)
+        self.out += done(tok, status, cmd, count)
 
     # -- requests
-    def batch(s, sql):
+    def batch(self, sql):
         try:
-            s.run(sql, CI(), 0xfd)
+            self.run(sql, CaseInsensitiveDict(), 0xfd)
         except Exception as e:
-            s.out += error_of(e) + done(0xfd, 2)
+            self.out += error_of(e) + done(0xfd, 2)
             return
-        if s.last is None:
-            s.out += done(0xfd)
+        if self.last is None:
+            self.out += done(0xfd)
         else:
-            s.out[s.last + 1] &= 0xFE  # the last DONE ends the response
+            self.out[self.last + 1] &= 0xFE  # the last DONE ends the response
 
-    def rpc(s, d):
+    def rpc(self, d):
         for name, params in parse_rpc(d):
-            nocount = s.nocount
+            nocount = self.nocount
             try:
                 n = name if isinstance(name, int) else pname(name)
                 if n in (10, 'sp_executesql'):
-                    status = s.run(params[0][1], CI((k.lstrip('@'), v) for k, v in params[2:]), 0xff)
+                    status = self.run(params[0][1], CaseInsensitiveDict((k.lstrip('@'), v) for k, v in params[2:]), 0xff)
                 elif n == 'sp_reset_connection':
-                    s.reset(True)
+                    self.reset(True)
                     status = 0
                 else:
-                    status = s.call(n, params)
-                s.out += b'\x79' + struct.pack('<i', int(py(status) or 0)) + done(0xfe)
+                    status = self.call(n, params)
+                self.out += b'\x79' + struct.pack('<i', int(plain(status) or 0)) + done(0xfe)
             except Exception as e:
-                s.out += error_of(e) + done(0xfe, 2)
-            s.nocount = nocount
+                self.out += error_of(e) + done(0xfe, 2)
+            self.nocount = nocount
 
-    def tm(s, d):
-        r = R(d, struct.unpack_from('<I', d)[0])
+    def tm(self, d):
+        r = Reader(d, struct.unpack_from('<I', d)[0])
         req = r.un('<H')
         try:
             if req == 5:
-                s.begin()
+                self.begin()
             elif req in (7, 8):
                 r.take(r.u8() * 2)
-                if s.db.in_transaction:
-                    s.db.execute('COMMIT' if req == 7 else 'ROLLBACK')
-                s.out += envchange(9 if req == 7 else 10, b'', s.txd)
+                if self.db.in_transaction:
+                    self.db.execute('COMMIT' if req == 7 else 'ROLLBACK')
+                self.out += envchange(9 if req == 7 else 10, b'', self.txd)
                 if r.p < len(d) and r.u8() & 1:
-                    s.begin()
+                    self.begin()
             else:
                 raise ValueError('unsupported transaction request %d' % req)
-            s.out += done(0xfd)
+            self.out += done(0xfd)
         except Exception as e:
-            s.out += error_tok(str(e)) + done(0xfd, 2)
+            self.out += error_tok(str(e)) + done(0xfd, 2)
 
-    def begin(s):
-        s.db.execute('BEGIN')
-        s.txd = struct.pack('<Q', next(TXIDS))
-        s.out += envchange(8, s.txd, b'')
+    def begin(self):
+        self.db.execute('BEGIN')
+        self.txd = struct.pack('<Q', next(TXIDS))
+        self.out += envchange(8, self.txd, b'')
 
     # -- statements
-    def run(s, sql, params, tok):  # runs a batch or a procedure body; returns the RETURN value
+    def run(self, sql, params, tok):  # runs a batch or a procedure body; returns the RETURN value
         m = PROC_RE.match(sql)
         if m:
             body = m.group(3).strip()
             b = re.match(r'BEGIN\b(.*)\bEND\s*;?\s*$', body, re.I | re.S)
-            s.db.execute('CREATE TABLE IF NOT EXISTS __procs (name PRIMARY KEY, params, body)')
-            s.db.execute('INSERT OR REPLACE INTO __procs VALUES (?, ?, ?)',
+            self.db.execute('CREATE TABLE IF NOT EXISTS __procs (name PRIMARY KEY, params, body)')
+            self.db.execute('INSERT OR REPLACE INTO __procs VALUES (?, ?, ?)',
                          (pname(m.group(1)), json.dumps(PARAM_RE.findall(m.group(2))), b.group(1) if b else body))
-            s.done(tok, 1)
+            self.done(tok, 1)
             return 0
         for st in split(xml_rewrite(sql)):
-            r = s.stmt(st, params, tok)
+            r = self.stmt(st, params, tok)
             if r is not None:
                 return r
         return 0
 
-    def call(s, name, params):
+    def call(self, name, params):
         try:
-            row = s.db.execute('SELECT params, body FROM __procs WHERE name = ?', (name,)).fetchone()
+            row = self.db.execute('SELECT params, body FROM __procs WHERE name = ?', (name,)).fetchone()
         except sqlite3.Error:
             row = None
         if not row:
             raise ValueError("Could not find stored procedure '%s'." % name)
         given = {k.lstrip('@').lower(): v for k, v in params if k}
         pos = [v for k, v in params if not k]
-        args = CI()
-        for i, (p, default) in enumerate(json.loads(py(row[0]))):
+        args = CaseInsensitiveDict()
+        for i, (p, default) in enumerate(json.loads(plain(row[0]))):
             if p.lower() in given:
                 args[p] = given[p.lower()]
             elif i < len(pos):
                 args[p] = pos[i]
             elif default:
-                args[p] = py(s.db.execute(rewrite('SELECT ' + default)).fetchone()[0])
+                args[p] = plain(self.db.execute(rewrite('SELECT ' + default)).fetchone()[0])
             else:
                 raise ValueError("Procedure or function '%s' expects parameter '@%s', which was not supplied." % (name, p))
-        return s.run(py(row[1]), args, 0xff)
+        return self.run(plain(row[1]), args, 0xff)
 
-    def stmt(s, st, params, tok):
+    def stmt(self, st, params, tok):
         u = st.strip().upper()
         w = u.split(None, 1)[0]
         m = re.match(r'SET\s+NOCOUNT\s+(ON|OFF)$', u)
         if m:
-            s.nocount = m.group(1) == 'ON'
+            self.nocount = m.group(1) == 'ON'
             return None
         if w == 'SET' and not u[3:].lstrip().startswith('@'):
             return None  # session options
         if w == 'RETURN':
             expr = st.strip()[6:].strip()
-            return py(s.db.execute(rewrite('SELECT ' + expr), params).fetchone()[0]) if expr else 0
+            return plain(self.db.execute(rewrite('SELECT ' + expr), params).fetchone()[0]) if expr else 0
         m = re.match(r'\s*(BACKUP|RESTORE)\s+DATABASE\s+(\S+)\s+(?:TO|FROM)\s+DISK\s*=\s*(.+?)\s*$', st, re.I | re.S)
         if m:
             path = m.group(3)
@@ -590,42 +590,42 @@ class Session(socketserver.BaseRequestHandler):
             if m.group(1).upper() == 'RESTORE' and not os.path.isfile(path):
                 raise SqlError("Cannot open backup device '%s'. Operating system error 2(The system cannot find the file specified.)." % path, 3201)
             other = sqlite3.connect(path)
-            (s.db.backup(other) if m.group(1).upper() == 'BACKUP' else other.backup(s.db))
+            (self.db.backup(other) if m.group(1).upper() == 'BACKUP' else other.backup(self.db))
             other.close()
-            s.done(tok, 1)
+            self.done(tok, 1)
             return None
         m = re.match(r'\s*DROP\s+PROC(?:EDURE)?\s+(?:IF\s+EXISTS\s+)?([\w.\[\]]+)\s*$', st, re.I)
         if m:
-            s.db.execute('CREATE TABLE IF NOT EXISTS __procs (name PRIMARY KEY, params, body)')
-            s.db.execute('DELETE FROM __procs WHERE name = ?', (pname(m.group(1)),))
-            s.done(tok, 1)
+            self.db.execute('CREATE TABLE IF NOT EXISTS __procs (name PRIMARY KEY, params, body)')
+            self.db.execute('DELETE FROM __procs WHERE name = ?', (pname(m.group(1)),))
+            self.done(tok, 1)
             return None
-        cur = s.db.execute(rewrite(st), params)
+        cur = self.db.execute(rewrite(st), params)
         if cur.description:
             rows = cur.fetchall()
-            s.result(cur.description, rows)
-            s.done(tok, 1 | (0 if s.nocount else 0x10), 0xc1, len(rows))
+            self.result(cur.description, rows)
+            self.done(tok, 1 | (0 if self.nocount else 0x10), 0xc1, len(rows))
         else:
             dml = w in ('INSERT', 'UPDATE', 'DELETE')
-            s.done(tok, 1 | (0x10 if dml and not s.nocount else 0), 0xc3 if dml else 0, max(cur.rowcount, 0) if dml else 0)
+            self.done(tok, 1 | (0x10 if dml and not self.nocount else 0), 0xc3 if dml else 0, max(cur.rowcount, 0) if dml else 0)
         return None
 
-    def decls(s):  # declared type of each column name, from every table
-        v = s.db.execute('PRAGMA schema_version').fetchone()[0]
-        if v != s.dv:
-            s.dv, s.dm = v, {}
-            for (t,) in s.db.execute("SELECT name FROM sqlite_master WHERE type = 'table'").fetchall():
-                for c in s.db.execute('PRAGMA table_info("%s")' % py(t)).fetchall():
-                    s.dm.setdefault(py(c[1]).lower(), py(c[2]))
-        return s.dm
+    def decls(self):  # declared type of each column name, from every table
+        v = self.db.execute('PRAGMA schema_version').fetchone()[0]
+        if v != self.dv:
+            self.dv, self.dm = v, {}
+            for (t,) in self.db.execute("SELECT name FROM sqlite_master WHERE type = 'table'").fetchall():
+                for c in self.db.execute('PRAGMA table_info("%s")' % plain(t)).fetchall():
+                    self.dm.setdefault(plain(c[1]).lower(), plain(c[2]))
+        return self.dm
 
-    def result(s, desc, rows):
+    def result(self, desc, rows):
         cols, body = [], struct.pack('<H', len(desc))
         for i, dsc in enumerate(desc):
             vals = [r[i] for r in rows]
-            nn = [py(v) for v in vals if v is not None]
-            decl = s.decls().get(dsc[0].lower())
-            kind = next((v.k for v in vals if isinstance(v, Tv)), None)
+            nn = [plain(v) for v in vals if v is not None]
+            decl = self.decls().get(dsc[0].lower())
+            kind = next((v.k for v in vals if isinstance(v, TypedValue)), None)
             if kind is None:
                 ks = {'str' if isinstance(v, (str, bytes)) else 'flt8' if isinstance(v, float) else
                       'int4' if -2 ** 31 <= v < 2 ** 31 else 'int8' for v in nn}
@@ -638,9 +638,9 @@ class Session(socketserver.BaseRequestHandler):
                 kind = 'str4k'
             cols.append((kind, scale))
             body += struct.pack('<IH', 0, 1) + (bytes([0x6a, 17, 38, scale]) if kind == 'dec' else META[kind]) + bv(dsc[0][:128])
-        s.out += b'\x81' + body
+        self.out += b'\x81' + body
         for r in rows:
-            s.out += b'\xd1' + b''.join(enc(k, v, sc) for (k, sc), v in zip(cols, r))
+            self.out += b'\xd1' + b''.join(enc(k, v, sc) for (k, sc), v in zip(cols, r))
 
 
 class Server(socketserver.ThreadingTCPServer):
