@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 
 namespace Dorvara.Utilities.Example {
-	/// <summary>Uses the library on a few everyday jobs and prints what comes back.</summary>
+	/// <summary>Uses the library for a few everyday tasks and prints what comes back.</summary>
 	static class Program {
 		static void Main() {
 			// Expressions typed by a user, evaluated through JScript.
